@@ -1,0 +1,89 @@
+using Melmeza.Cloud.Domain.Shared.WebApi;
+using Melmeza.Shop.Sportello.Service;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Input;
+
+namespace Melmeza.Shop.Sportello.Commands;
+/// <summary>
+/// Cancels the current ticket; enabled only while a ticket is set.
+/// </summary>
+public class AnnullaCommand : ICommand
+{
+    public event EventHandler? CanExecuteChanged;
+
+    public DeskHubProxy _proxy;
+    private Guid? _ticketId;
+
+    [DllImport("User32.dll")]
+    private static extern int SetForegroundWindow(IntPtr hWnd);
+    [DllImport("user32.dll")]
+    static extern bool IsWindowVisible(IntPtr hWnd);
+
+    /// <summary>
+    /// key has the form "Modifier+Key"; blank or null leaves Gesture null.
+    /// </summary>
+    public AnnullaCommand(DeskHubProxy proxy, string key = null)
+    {
+        _proxy = proxy;
+        if (!string.IsNullOrWhiteSpace(key))
+        {
+            var parts = key.Split('+');
+            // An unparsed modifier gives null, which becomes ModifierKeys.None below.
+            var mod = new ModifierKeysConverter().ConvertFromString(parts[0]) as ModifierKeys?;
+            var k = new KeyConverter().ConvertFromString(parts[1]) as Key?;
+            // Without a recognised key no gesture is created.
+            if (k.HasValue)
+            {
+                Gesture = new KeyGesture(k.Value, mod.GetValueOrDefault());
+            }
+        }
+    }
+
+    public Guid? TicketId
+    {
+        get => _ticketId;
+        // CanExecuteChanged fires only on a real change, so bound controls query again only then.
+        set
+        {
+            if (_ticketId == value)
+                return;
+
+            _ticketId = value;
+            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public bool CanExecute(object parameter) => TicketId.HasValue;
+
+    public async void Execute(object parameter)
+    {
+        try
+        {
+            // Checked again because Execute can be called without CanExecute.
+            if (TicketId.HasValue)
+                await _proxy.Cancel(TicketId.Value);
+        }
+        catch
+        {
+            // At most one window is active at a time, so SingleOrDefault finds one or none.
+            var maxiWindow = Application.Current.Windows.OfType<MainWindow>().SingleOrDefault(x => x.IsActive);
+            if (maxiWindow != null)
+            {
+                // Hidden parent windows are not brought forward.
+                if (maxiWindow.ParentWindow != null && IsWindowVisible(maxiWindow.ParentWindow.WindowId))
+                    SetForegroundWindow(maxiWindow.ParentWindow.WindowId);
+            }
+        }
+    }
+
+    public KeyGesture Gesture { get; set; }
+
+    /// <summary>
+    /// Null when no gesture was configured.
+    /// </summary>
+    public string GestureText => Gesture?.GetDisplayStringForCulture(System.Globalization.CultureInfo.CurrentUICulture);
+}

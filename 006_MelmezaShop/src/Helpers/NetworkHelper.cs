@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.NetworkInformation;
+
+namespace Melmeza.Shop.Helpers;
+
+public class NetworkHelper
+{
+    /// <summary>
+    /// Returns IPv4 addresses of interfaces that are up, are neither loopback nor tunnel, and have
+    /// at least one gateway. The array is empty when no interface qualifies.
+    /// </summary>
+    public static IPAddress[] GetIpAddress()
+    {
+        var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+        var addresses = new List<IPAddress>();
+
+        foreach (var network in networkInterfaces)
+        {
+            var vboxAddresses = new[]
+            {
+                "00:05:69", "00:0C:29", "00:50:56", "00:1C:42",
+                "00:03:FF", "00:0F:4B", "00:16:3E", "08:00:27"
+            };
+
+            if (network.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
+                network.NetworkInterfaceType == NetworkInterfaceType.Tunnel ||
+                network.OperationalStatus != OperationalStatus.Up)
+            {
+                continue;
+            }
+
+            var isVbox = false;
+            foreach (var addr in vboxAddresses)
+                if (network.Id.StartsWith(addr))
+                    isVbox = true;
+
+            if (isVbox)
+            {
+                break;
+            }
+
+            // An interface with no gateway contributes nothing, even if it has addresses.
+            if (network.GetIPProperties().GatewayAddresses == null ||
+                network.GetIPProperties().GatewayAddresses.Count == 0)
+            {
+                continue;
+            }
+
+            // Only IPv4 unicast addresses are collected. IPv6 addresses are ignored.
+            foreach (var address in network.GetIPProperties().UnicastAddresses)
+                if (address.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                {
+                    addresses.Add(address.Address);
+                }
+        }
+        return addresses.ToArray();
+    }
+}
