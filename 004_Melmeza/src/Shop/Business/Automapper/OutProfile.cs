@@ -1,4 +1,5 @@
 using AutoMapper;
+using Melmeza.Cloud.Domain.Shared.SignalR;
 using Melmeza.Cloud.Domain.Shared.WebApi;
 using Melmeza.Shop.Data.Entities;
 

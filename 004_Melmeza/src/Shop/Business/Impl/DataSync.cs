@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
+using Melmeza.Cloud.Domain.Shared.SignalR;
 using Melmeza.Cloud.Domain.Shared.WebApi;
 using Melmeza.Shop.Business.Config;
 using Melmeza.Shop.Business.Data;

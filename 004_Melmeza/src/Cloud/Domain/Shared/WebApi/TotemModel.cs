@@ -1,0 +1,14 @@
+namespace Melmeza.Cloud.Domain.Shared.WebApi;
+
+/// <summary>Salvato anche nei settings.json dei totem: i nomi delle proprietà non cambiano.</summary>
+public class TotemModel
+{
+    public Guid UniqueId { get; set; }
+    /// <summary>Chiave del negozio sul Cloud, usata per media e playlist.</summary>
+    public int ShopId { get; set; }
+    public Guid ShopUniqueId { get; set; }
+    public string? Name { get; set; }
+    /// <summary>Pagina del totem.</summary>
+    public string? WebAppUrl { get; set; }
+    public DateTime? Timestamp { get; set; }
+}
