@@ -1,4 +1,3 @@
-using MahApps.Metro.Controls;
 using Melmeza.Cloud.Domain.Shared.WebApi;
 using System;
 using System.Collections.Generic;

@@ -9,6 +9,8 @@ using Melmeza.Shop.Totem.Win.Config;
 using Melmeza.Shop.Totem.Win.Helper;
 using Melmeza.Shop.Totem.Win.Services;
 using Melmeza.Shop.WatchDog.Client;
+using shortid;
+using shortid.Configuration;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -355,7 +357,7 @@ namespace Melmeza.Shop.Totem.Win
             // the same code survives restarts.
             if (String.IsNullOrEmpty(_params.Code))
             {
-                _params.Code = ShortId.Generate(new ShortId.Configuration.GenerationOptions(useSpecialCharacters: false, useNumbers: true, length: 8));
+                _params.Code = ShortId.Generate(new GenerationOptions(useSpecialCharacters: false, useNumbers: true, length: 8));
                 _params.Save();
             }
 
