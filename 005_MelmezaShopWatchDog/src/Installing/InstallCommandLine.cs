@@ -140,7 +140,7 @@ public sealed class InstallerOptions
     /// <summary>
     /// CloudUrl is neither required nor defaulted here: when not set it stays null.
     /// </summary>
-    public string CloudUrl { get; init; } = null!;
+    public string? CloudUrl { get; init; }
 
     public required string WatchDogSourceDir { get; init; }
 

@@ -285,7 +285,7 @@ public sealed class Installer
     {
         var config = File.Exists(ConfigPath) ? LoadConfig(outcome) : new WatchDogConfig();
         if (config is not null)
-            config.CloudUrl = _options.CloudUrl ?? config.CloudUrl ?? "https://cloud.melmeza.example";
+            config.CloudUrl = _options.CloudUrl ?? config.CloudUrl ?? InstallerOptions.DefaultCloudUrl;
         return config;
     }
 

@@ -201,7 +201,7 @@ public sealed class WatchDogUpdateHelper
     /// <summary>
     /// Entries can be folders or files, and each kind needs its own move call.
     /// </summary>
-    private static void Move(string source, string target)
+    internal static void Move(string source, string target)
     {
         if (Directory.Exists(source))
         {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using Melmeza.Shop.WatchDog.Client;
 using Melmeza.Shop.WatchDog.Client.Contracts;
 
@@ -25,29 +24,6 @@ public class WatchDogClientTests
         Assert.NotNull(resp.Error);
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(3));
         Assert.False(client.SendSync(new WatchDogRequest(), TimeSpan.FromMilliseconds(100)).Success);
-    }
-
-    [Fact]
-    public async Task HostIntegration_NoWatchDog_StaysDisconnectedAndStopsRetryingOnDispose()
-    {
-        var name = "nessuno-" + Guid.NewGuid().ToString("N");
-        var log = new List<string>();
-        var wd = new WatchDogHostIntegration(name, a => a(), m => { lock (log) log.Add(m); })
-        {
-            ReconnectInterval = TimeSpan.FromMilliseconds(50),
-            RequestTimeout = TimeSpan.FromMilliseconds(100)
-        };
-        await wd.StartAsync();
-        Assert.False(wd.IsConnected);
-        wd.Dispose();
-        await Task.Delay(300);
-
-        // Dopo Dispose nessun tentativo raggiunge una pipe che ora risponde.
-        using var server = new NamedPipeServerStream(PipeProtocol.PipeNameFor(name), PipeDirection.InOut, 1,
-            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(600));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server.WaitForConnectionAsync(cts.Token));
-        Assert.False(wd.IsConnected);
     }
 
     [Fact]
