@@ -27,14 +27,16 @@ public class WatchDogPipeTests
         using var server = new ControlPipeServer(PipeProtocol.PipeNameFor(id), r => host.Handle(id, r), env.Log);
         server.Start();
 
-        using var wd = new WatchDogHostIntegration(id, a => a()) { HeartbeatInterval = TimeSpan.FromMilliseconds(100) };
+        // Una richiesta alla volta: su Linux la pipe a istanza singola lascia cadere i client in coda.
+        using var wd = new WatchDogHostIntegration(id, a => a()) { HeartbeatInterval = TimeSpan.FromMinutes(5) };
         await wd.StartAsync();
         Assert.True(wd.IsConnected);
 
         // Heartbeat: l'ora dell'ultimo heartbeat segue l'orologio del WatchDog.
         env.Time.Advance(TimeSpan.FromSeconds(20));
-        var now = env.Time.GetUtcNow();
-        await Eventually(() => wd.GetStatusAsync().Result.Status?.LastHeartbeatUtc == now);
+        var heartbeat = await new WatchDogClient(id).SendAsync(new WatchDogRequest { Type = WatchDogRequestType.Heartbeat }, TimeSpan.FromSeconds(3));
+        Assert.True(heartbeat.Success);
+        Assert.Equal(env.Time.GetUtcNow(), (await wd.GetStatusAsync()).Status!.LastHeartbeatUtc);
 
         // Intent: uscita pianificata salvata nello stato dell'app e nessun riavvio alla chiusura.
         Assert.True((await wd.SetIntentAsync(Intent.PlannedShutdown, "test")).Success);
