@@ -1,5 +1,4 @@
 using AutoMapper;
-using Hardcodet.Wpf.TaskbarNotification;
 using LiteDB;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
@@ -15,7 +14,6 @@ using Melmeza.Shop.Business.Config;
 using Melmeza.Shop.Business.Data;
 using Melmeza.Shop.Business.Impl;
 using Melmeza.Shop.Console.Helpers;
-using Melmeza.Shop.Console.ViewModels;
 using Melmeza.Shop.Service;
 using System;
 using System.Diagnostics;

@@ -31,7 +31,6 @@ using Melmeza.Shop.WatchDog.Client;
 using Melmeza.Shop.Service;
 using shortid;
 using shortid.Configuration;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Melmeza.Shop.Console;
@@ -66,9 +65,9 @@ public partial class MainWindow : Window
         _logger = logger;
 
         this._watchDog = new WatchDogHostIntegration(
-            applicationName: "console",
-            uiDispatch: action => Dispatcher.BeginInvoke(action),
-            uiLog: message => _logger.LogInformation("{Message}", message)
+            programName: "console",
+            scheduler: action => Dispatcher.BeginInvoke(action),
+            log: message => _logger.LogInformation("{Message}", message)
         );
 
         _proxy = proxy;
@@ -349,7 +348,7 @@ public partial class MainWindow : Window
         app.MapHub<MonitorHub>("/signalr/monitor");
 
 
-        app.UseCors();
+        app.UseCors("CorsPolicy");
 
         app.MapControllers();
         app.MapGet("/api/speak", ([FromQuery] string text, [FromServices] IDatabaseContext dataContext, [FromServices] INotifyFactory factory) =>

@@ -580,6 +580,8 @@ public class ServerHubProxy
             this.Ready?.OnNext(false);
             Message?.OnNext("In attesa dei dati dal server...");
             await _connection.InvokeAsync("ChangeCode", code);
+            // Le riconnessioni successive si iscrivono con il nuovo codice.
+            _shopCode = code;
 
         }
         catch (Exception ex)

@@ -156,7 +156,7 @@ namespace Melmeza.Shop.Console.SignalR
             // Aggiorno le desk
             foreach (var otherDesk in _status.Desks.Values)
             {
-                otherDesk.Proxy.Update(_dbContext, deskEntity.UniqueId, currIdShift.Value, System.Threading.CancellationToken.None);
+                otherDesk.Proxy.Update(_dbContext, otherDesk.UniqueId, currIdShift.Value, System.Threading.CancellationToken.None);
             }
 
             // Aggiorno le desk
@@ -202,7 +202,7 @@ namespace Melmeza.Shop.Console.SignalR
             // Aggiorno le desk
             foreach (var otherDesk in _status.Desks.Values)
             {
-                otherDesk.Proxy.Update(_dbContext, deskDevice.UniqueId, item.ShiftId, System.Threading.CancellationToken.None);
+                otherDesk.Proxy.Update(_dbContext, otherDesk.UniqueId, item.ShiftId, System.Threading.CancellationToken.None);
                 otherDesk.Proxy.TicketCancel(_dbContext, idTicket, System.Threading.CancellationToken.None);
             }
 
