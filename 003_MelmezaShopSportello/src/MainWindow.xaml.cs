@@ -1,5 +1,3 @@
-using CommunityToolkit.Mvvm.Messaging;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -8,7 +6,6 @@ using Melmeza.Cloud.Domain.Shared.WebApi;
 using Melmeza.Shop.Sportello.Config;
 using Melmeza.Shop.Sportello.Dialog;
 using Melmeza.Shop.Sportello.Helpers;
-using Melmeza.Shop.Sportello.Messages;
 using Melmeza.Shop.Sportello.Options;
 using Melmeza.Shop.Sportello.Service;
 using Melmeza.Shop.Sportello.Services;
@@ -70,8 +67,8 @@ namespace Melmeza.Shop.Sportello
 
             // Watchdog callbacks are queued onto the UI thread without waiting.
             _watchDog = new WatchDogHostIntegration(
-                clientName: "sportello",
-                dispatch: action => Dispatcher.BeginInvoke(action),
+                programName: "sportello",
+                scheduler: action => Dispatcher.BeginInvoke(action),
                 log: message => _logger.LogInformation("{Message}", message));
 
             _speech = new SpeechEngine(_logger);

@@ -16,7 +16,6 @@ public class AvanzaCommand : ICommand
     public event EventHandler? CanExecuteChanged;
 
     public DeskHubProxy _proxy;
-    public MainWindow _main;
 
     [DllImport("User32.dll")]
     private static extern int SetForegroundWindow(IntPtr hWnd);
@@ -25,10 +24,9 @@ public class AvanzaCommand : ICommand
     /// <summary>
     /// key has the form "Modifier+Key"; blank or null leaves Gesture null.
     /// </summary>
-    public AvanzaCommand(MainWindow main, DeskHubProxy proxy, string key = null)
+    public AvanzaCommand(DeskHubProxy proxy, string key = null)
     {
         _proxy = proxy;
-        _main = main;
         if (!string.IsNullOrWhiteSpace(key))
         {
             var parts = key.Split('+');

@@ -206,8 +206,8 @@ namespace Melmeza.Shop.Sportello.Services
 
       var response = await _restClient.ExecuteAsync(request, cancellationToken);
       // With ExecuteAsync, network failures and timeouts arrive here as a non-Completed status
-      // rather than as exceptions.
-      if (response.ResponseStatus != global::RestSharp.ResponseStatus.Completed)
+      // without an HTTP status rather than as exceptions; an HTTP error reply is checked below.
+      if (response.ResponseStatus != global::RestSharp.ResponseStatus.Completed && response.StatusCode == 0)
       {
         _logger.LogWarning(response.ErrorException, "Salvataggio configurazione sportello {Code} su {CloudUrl} fallito: {Error}",
           _params.Code, _cloudUrl, response.ErrorMessage ?? response.ResponseStatus.ToString());

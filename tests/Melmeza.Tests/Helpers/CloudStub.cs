@@ -12,7 +12,7 @@ namespace Melmeza.Tests.Helpers;
 /// </summary>
 public sealed class CloudStub : IAsyncDisposable
 {
-    public record Received(string Method, string Path, string Query, string Body, IHeaderDictionary Headers);
+    public record Received(string Method, string Path, string Query, string Body, Dictionary<string, string> Headers);
 
     private readonly WebApplication _app;
     public ConcurrentDictionary<string, (int Status, byte[] Body, string Type)> Routes { get; } = new();
@@ -29,7 +29,8 @@ public sealed class CloudStub : IAsyncDisposable
         {
             using var reader = new StreamReader(ctx.Request.Body);
             var body = await reader.ReadToEndAsync();
-            Requests.Enqueue(new Received(ctx.Request.Method, ctx.Request.Path, ctx.Request.QueryString.Value ?? "", body, ctx.Request.Headers));
+            Requests.Enqueue(new Received(ctx.Request.Method, ctx.Request.Path, ctx.Request.QueryString.Value ?? "", body,
+                ctx.Request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString(), StringComparer.OrdinalIgnoreCase)));
             if (!Routes.TryGetValue(ctx.Request.Method + " " + ctx.Request.Path, out var r))
             {
                 ctx.Response.StatusCode = 404;

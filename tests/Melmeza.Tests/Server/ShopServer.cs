@@ -5,8 +5,12 @@ using Melmeza.Business.SignalR;
 using Melmeza.Shop.Console.SignalR;
 using Melmeza.Shop.Service;
 using Melmeza.Tests.Helpers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Melmeza.Tests.Server;
 
@@ -37,6 +41,21 @@ public sealed class ShopServer : IDisposable
 
     public MonitorHub Monitor(string connection) =>
         new(Devices, Db.Context, _cloud, Shifts) { Context = new CallerContext(connection), Clients = Clients };
+
+    /// <summary>Gli hub serviti davvero su 127.0.0.1, come li mappa il server (porta 0: una libera).</summary>
+    public async Task<WebApplication> HostAsync(int port = 0)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        builder.Services.AddSignalR();
+        builder.Services.AddSingleton(Devices).AddSingleton(Db.Context).AddSingleton(Shifts)
+            .AddSingleton<IQueueAlgo>(Queue).AddSingleton(_cloud);
+        var app = builder.Build();
+        app.MapHub<DeskHub>("/signalr/desk");
+        await app.StartAsync();
+        return app;
+    }
 
     public void Dispose() => Db.Dispose();
 
