@@ -669,6 +669,9 @@ namespace Melmeza.Shop.Totem.Win
 
                     // Once a pass reports a change, the result stays true.
                     changed = previous || currentChanged;
+                    // Media e playlist del negozio del totem, nelle cartelle che Clean svuota.
+                    changed |= await _dataSync.SyncAssets(_params.Totem.ShopId, _cancellationTokenSource.Token, progress);
+                    changed |= await _dataSync.SyncPlaylists(_params.Totem.ShopId, _cancellationTokenSource.Token, progress);
                     completed = true;
                 }
                 catch
