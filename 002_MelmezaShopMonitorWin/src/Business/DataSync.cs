@@ -1,9 +1,6 @@
 using Melmeza.Cloud.Domain.Shared.WebApi;
-using Melmeza.Shop.Monitor.Win.Business.Enums;
-using Melmeza.Shop.Monitor.Win.Business.Extensions;
 using Melmeza.Shop.Monitor.Win.Config;
 using Melmeza.Shop.Monitor.Win.Options;
-using Melmeza.Shop.WatchDog.Client.Hardening;
 using RestSharp;
 using System;
 using System.Collections.Concurrent;

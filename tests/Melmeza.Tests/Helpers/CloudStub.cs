@@ -37,7 +37,10 @@ public sealed class CloudStub : IAsyncDisposable
                 return;
             }
             ctx.Response.StatusCode = r.Status;
+            if (r.Status == 204)
+                return;
             ctx.Response.ContentType = r.Type;
+            ctx.Response.ContentLength = r.Body.Length;
             await ctx.Response.Body.WriteAsync(r.Body);
         });
         _app.StartAsync().GetAwaiter().GetResult();

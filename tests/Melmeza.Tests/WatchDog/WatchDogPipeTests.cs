@@ -7,6 +7,13 @@ namespace Melmeza.Tests.WatchDog;
 /// <summary>Un'app parla con il WatchDog: WatchDogClient → ControlPipeServer → WatchDogHost → ProcessSupervisor.</summary>
 public class WatchDogPipeTests
 {
+    /// <summary>
+    /// Su Linux la pipe a istanza singola è un socket che il server chiude e riapre dopo ogni
+    /// risposta: un client che si collega in quell'istante resta senza risposta. Su Windows il client
+    /// attende l'istanza libera; qui le richieste in sequenza si distanziano.
+    /// </summary>
+    private static Task Pause() => Task.Delay(150);
+
     private static async Task Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++)
@@ -27,19 +34,22 @@ public class WatchDogPipeTests
         using var server = new ControlPipeServer(PipeProtocol.PipeNameFor(id), r => host.Handle(id, r), env.Log);
         server.Start();
 
-        // Una richiesta alla volta: su Linux la pipe a istanza singola lascia cadere i client in coda.
         using var wd = new WatchDogHostIntegration(id, a => a()) { HeartbeatInterval = TimeSpan.FromMinutes(5) };
         await wd.StartAsync();
         Assert.True(wd.IsConnected);
 
         // Heartbeat: l'ora dell'ultimo heartbeat segue l'orologio del WatchDog.
         env.Time.Advance(TimeSpan.FromSeconds(20));
+        await Pause();
         var heartbeat = await new WatchDogClient(id).SendAsync(new WatchDogRequest { Type = WatchDogRequestType.Heartbeat }, TimeSpan.FromSeconds(3));
         Assert.True(heartbeat.Success);
+        await Pause();
         Assert.Equal(env.Time.GetUtcNow(), (await wd.GetStatusAsync()).Status!.LastHeartbeatUtc);
 
         // Intent: uscita pianificata salvata nello stato dell'app e nessun riavvio alla chiusura.
+        await Pause();
         Assert.True((await wd.SetIntentAsync(Intent.PlannedShutdown, "test")).Success);
+        await Pause();
         Assert.Equal(Intent.PlannedShutdown, (await wd.GetStatusAsync()).Status!.Intent);
         Assert.Contains("\"Intent\":1", File.ReadAllText(Path.Combine(env.BaseDir, "state", id, "intent.json")));
         first.Exit(0);
@@ -48,12 +58,15 @@ public class WatchDogPipeTests
         Assert.Single(env.System.Starts);
 
         // Riavvio richiesto: riparte un nuovo processo.
+        await Pause();
         Assert.True((await wd.SetIntentAsync(Intent.Normal)).Success);
+        await Pause();
         Assert.True((await wd.RestartAppAsync("test")).Success);
         await Eventually(() => env.System.Starts.Count == 2);
         var second = env.System.Running(exe)!;
 
         // StopApp (installer) attende l'arresto e non riavvia.
+        await Pause();
         Assert.True(new PipeWatchDogControl().StopApp(id));
         Assert.Equal(1, second.Stops);
         env.Time.Advance(TimeSpan.FromMinutes(1));
@@ -75,6 +88,7 @@ public class WatchDogPipeTests
 
         Assert.True(new PipeWatchDogControl().Shutdown());
         Assert.True(requested);
+        await Pause();
         Assert.False((await WatchDogClient.ForWatchDog().SendAsync(new WatchDogRequest { Type = WatchDogRequestType.StopApp }, TimeSpan.FromSeconds(3))).Success);
     }
 

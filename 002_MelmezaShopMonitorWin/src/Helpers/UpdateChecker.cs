@@ -1,0 +1,361 @@
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Melmeza.Cloud.Domain.Shared;
+using Melmeza.Shop.Monitor.Win.Options;
+using System.Collections;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+
+namespace Melmeza.Shop.Monitor.Win.Helpers;
+
+public class UpdateChecker
+{
+    private readonly CloudOptions _cloudConfig;
+    private readonly IProgress<string> _progress;
+    private readonly ILogger _logger;
+
+    public UpdateChecker(CloudOptions cloudConfig, IProgress<string> progress = null, ILogger logger = null)
+    {
+        _progress = progress;
+        _logger = logger;
+        _cloudConfig = cloudConfig;
+    }
+
+    public virtual VersionModel CheckUpdate()
+    {
+        _progress?.Report("Ricerca aggiornamento in corso..");
+        try
+        {
+            VersionModel objResult = null;
+            using (HttpClient httpClient = new HttpClient())
+            {
+                HttpRequestMessage httpRequest = new HttpRequestMessage();
+                httpRequest.RequestUri = new Uri(_cloudConfig.Url + _cloudConfig.VersionUrl);
+                httpRequest.Method = HttpMethod.Get;
+                using (Stream? stream = httpClient.Send(httpRequest).Content.ReadAsStream())
+                {
+                    using (var reader = new StreamReader(stream))
+                    {
+                        objResult = JsonConvert.DeserializeObject<VersionModel>(reader.ReadToEnd());
+                    }
+                }
+            }
+
+            return objResult;
+
+        }
+        catch
+        {
+            _progress?.Report("Errore nel recupero ultima versione");
+            return null;
+        }
+    }
+
+    public bool Download(string zip_file)
+    {
+        try
+        {
+            if (File.Exists(zip_file))
+            {
+                File.Delete(zip_file);
+            }
+
+            _progress?.Report("Inizio download del file " + _cloudConfig.UpdateUrl);
+            using (HttpClient httpClient = new HttpClient())
+            {
+                httpClient.Timeout = new TimeSpan(0, 20, 0);
+                HttpRequestMessage httpRequest = new HttpRequestMessage();
+                httpRequest.RequestUri = new Uri(_cloudConfig.Url + _cloudConfig.UpdateUrl);
+                httpRequest.Method = HttpMethod.Get;
+                var httpResponse = httpClient.Send(httpRequest);
+
+                int num = 0;
+                int num2 = 0;
+                IEnumerable<string>? enumerable = httpResponse.Content.Headers.FirstOrDefault((KeyValuePair<string, IEnumerable<string>> h) => h.Key.Equals("Content-Length")).Value;
+                string text = ((enumerable != null) ? enumerable.FirstOrDefault() : null);
+
+                if (!string.IsNullOrWhiteSpace(text))
+                {
+                    num2 = int.Parse(text);
+                }
+
+                using (Stream? stream = httpResponse.Content.ReadAsStream())
+                {
+                    byte[] array = new byte[16384];
+                    using (MemoryStream memoryStream = new MemoryStream())
+                    {
+                        int count;
+                        while ((count = stream.Read(array, 0, array.Length)) > 0)
+                        {
+                            num += count;
+                            memoryStream.Write(array, 0, count);
+                            _progress?.Report($"Download {num} di {num2}");
+                        }
+
+                        byte[] bytes = memoryStream.ToArray();
+
+                        _progress?.Report("Download completato. Salvataggio del file " + zip_file);
+                        File.WriteAllBytes(zip_file, bytes);
+                    }
+                }
+            }
+
+            return true;
+
+
+        }
+        catch
+        {
+            _progress?.Report("Errore nel download del file " + zip_file);
+            return false;
+        }
+    }
+
+    public void Apply(string zip_file)
+    {
+        ProcessStartInfo processStartInfo = new ProcessStartInfo();
+        processStartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\update.bat");
+        processStartInfo.UseShellExecute = true;
+        processStartInfo.WorkingDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage");
+        Collection<string> collection = new Collection<string>();
+        processStartInfo.Arguments = BuildArguments(collection);
+        _progress?.Report("Aggiornamernto programma in corso...");
+        try
+        {
+            Process.Start(processStartInfo);
+        }
+        catch
+        {
+            // ignored
+        }
+    }
+
+    public void Apply(string code, string zip_file, int closeTimeoutMs)
+    {
+        string Q(string p)
+        {
+            var quoted = new StringBuilder();
+            PasteArguments.AppendArgument(ref quoted, p);
+            return quoted.ToString();
+        }
+
+        var appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+
+        var exePath = GetCurrentExecutablePath();
+        var updaterDir = Path.Combine(appBase, "storage", "updater");
+        var backup = Path.Combine(appBase, "storage", "backup");
+
+        var updaterExe = Path.Combine(updaterDir, "Melmeza.Updater.exe");
+        var zip = Path.GetFullPath(zip_file);
+
+        // Validate files
+        if (!File.Exists(exePath))
+            throw new FileNotFoundException("App principale non trovata", exePath);
+
+        if (!File.Exists(updaterExe))
+            throw new FileNotFoundException("Updater non trovato", updaterExe);
+
+        if (!File.Exists(zip))
+            throw new FileNotFoundException("ZIP aggiornamento non trovato", zip);
+
+        // Process ID currente (Sportello) che deve chiudersi
+        var sportelloPid = Process.GetCurrentProcess().Id;
+
+        // Argomenti Updater
+        var args = new[]
+        {
+            "--app",    Q(exePath),
+            "--zip",    Q(zip),
+            "--target", Q(appBase),
+            "--backup", Q(backup),
+            "--pid",    sportelloPid.ToString(),
+            "--preserve", "\"*.json;User.config\"",
+            "--defer-ms", "1000",
+            "--graceful-ms", closeTimeoutMs.ToString(), // opzionale
+            "--code",   Q(code) // opzionale
+        };
+
+        // Avvio silenzioso: cattura stdout/stderr
+        var psi = new ProcessStartInfo
+        {
+            FileName = updaterExe,
+            Arguments = string.Join(" ", args),
+            WorkingDirectory = updaterDir,
+            UseShellExecute = false, // necessario per Redirect*
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true,
+            WindowStyle = ProcessWindowStyle.Hidden
+        };
+
+        try
+        {
+            using var p = Process.Start(psi);
+
+            var stderr = p?.StandardError.ReadToEnd() ?? "";
+
+            if (!string.IsNullOrWhiteSpace(stderr))
+                _logger?.LogWarning("[Updater STDERR] {StdErr}", stderr);
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            _logger?.LogError(ex, "Start updater FAILED: {Message} (NativeError={NativeError})",
+                ex.Message, ex.NativeErrorCode);
+            throw;
+        }
+    }
+
+    private string GetCurrentExecutablePath()
+    {
+        // Prima prova: Environment.ProcessPath (più affidabile)
+        var exePath = Environment.ProcessPath;
+        if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
+        {
+            return exePath;
+        }
+
+        // Fallback: Process.GetCurrentProcess().MainModule
+        try
+        {
+            using var process = Process.GetCurrentProcess();
+            exePath = process.MainModule?.FileName;
+            if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
+            {
+                return exePath;
+            }
+        }
+        catch (Exception)
+        {
+            // Ignora errori di accesso
+        }
+
+        // Ultimo fallback: usa reflection su Assembly.Location
+        try
+        {
+            var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+            if (!string.IsNullOrEmpty(assemblyLocation))
+            {
+                var directory = Path.GetDirectoryName(assemblyLocation);
+                // Cerca nella directory l'eseguibile con il nome del processo corrente
+                var fileName = Process.GetCurrentProcess().ProcessName;
+                exePath = Path.Combine(directory, fileName+".exe");
+
+                if (File.Exists(exePath))
+                {
+                    return exePath;
+                }
+            }
+        }
+        catch (Exception)
+        {
+            // Ignora errori
+        }
+
+        throw new InvalidOperationException("Impossibile determinare il percorso dell'eseguibile corrente");
+    }
+
+    private string BuildArguments(Collection<string> argumentList)
+    {
+        StringBuilder argsBuilder = new StringBuilder();
+
+        if (argumentList?.Count > 0)
+        {
+
+            foreach (var arg in argumentList)
+            {
+                PasteArguments.AppendArgument(ref argsBuilder, arg);
+            }
+
+        }
+        return argsBuilder.ToString();
+    }
+
+
+}
+
+
+internal static class PasteArguments
+{
+    private const char Quote = '"';
+    private const char Backslash = '\\';
+
+    internal static void AppendArgument(ref StringBuilder stringBuilder, string argument)
+    {
+        if (stringBuilder.Length != 0)
+        {
+            _ = stringBuilder.Append(' ');
+        }
+
+        // Parsing rules for non-argv[0] arguments:
+        //   - Backslash is a normal character except followed by a quote.
+        //   - 2N backslashes followed by a quote ==> N literal backslashes followed by unescaped quote
+        //   - 2N+1 backslashes followed by a quote ==> N literal backslashes followed by a literal quote
+        //   - Parsing stops at first whitespace outside of quoted region.
+        //   - (post 2008 rule): A closing quote followed by another quote ==> literal quote, and parsing remains in quoting mode.
+        if (argument.Length != 0 && ContainsNoWhitespaceOrQuotes(argument))
+        {
+            // Simple case - no quoting or changes needed.
+            _ = stringBuilder.Append(argument);
+        }
+        else
+        {
+            _ = stringBuilder.Append(Quote);
+            int idx = 0;
+            while (idx < argument.Length)
+            {
+                char c = argument[idx++];
+                if (c == Backslash)
+                {
+                    int numBackSlash = 1;
+                    while (idx < argument.Length && argument[idx] == Backslash)
+                    {
+                        idx++;
+                        numBackSlash++;
+                    }
+
+                    if (idx == argument.Length)
+                    {
+                        // We'll emit an end quote after this so must double the number of backslashes.
+                        _ = stringBuilder.Append(Backslash, numBackSlash * 2);
+                    }
+                    else if (argument[idx] == Quote)
+                    {
+                        // Backslashes will be followed by an escaped quote, so double the number of backslashes.
+                        _ = stringBuilder.Append(Backslash, numBackSlash * 2 + 1);
+                        _ = stringBuilder.Append(Quote);
+                        idx++;
+                    }
+                    else
+                    {
+                        // Backslash will not be followed by a quote, so emit as normal characters.
+                        _ = stringBuilder.Append(Backslash, numBackSlash);
+                    }
+
+                    continue;
+                }
+
+                if (c == Quote)
+                {
+                    // Escape the quote so it appears as a literal. This also guarantees that we won't end up generating a closing quote followed
+                    // by another quote (which parses differently pre-2008 vs. post-2008.)
+                    _ = stringBuilder.Append(Backslash);
+                    _ = stringBuilder.Append(Quote);
+                    continue;
+                }
+
+                _ = stringBuilder.Append(c);
+            }
+
+            _ = stringBuilder.Append(Quote);
+        }
+    }
+
+    private static bool ContainsNoWhitespaceOrQuotes(string s) => !s.Any(c => char.IsWhiteSpace(c) || c == Quote);
+}
