@@ -208,15 +208,8 @@ public sealed class WatchDogHost : IDisposable
             return false;
 
         var zip = Path.Combine(WatchDogLayout.DownloadDir(_baseDir), "watchdog.zip");
-        if (!await new PackageDownloader(_logger, _http).DownloadVerifiedAsync(p.ZipUrl, p.Manifest.Sha256, zip, ct).ConfigureAwait(false))
+        if (!await StageAsync(p, zip, WatchDogLayout.StagingDir(_baseDir), _exeName, _logger, ct).ConfigureAwait(false))
             return false;
-        var staging = WatchDogLayout.StagingDir(_baseDir);
-        Extract(zip, staging);
-        if (!File.Exists(Path.Combine(staging, _exeName)))
-        {
-            _logger.Log($"Pacchetto del WatchDog rifiutato: non contiene {_exeName}.");
-            return false;
-        }
 
         // L'helper gira da una copia dei file attuali, così quelli della cartella si possono sostituire.
         var helper = WatchDogLayout.HelperDir(_baseDir);
@@ -236,16 +229,9 @@ public sealed class WatchDogHost : IDisposable
             return false;
 
         var work = Path.Combine(WatchDogLayout.DownloadDir(_baseDir), app.App.Id);
-        var zip = Path.Combine(work, "update.zip");
-        if (!await new PackageDownloader(app.Log, _http).DownloadVerifiedAsync(p.ZipUrl, p.Manifest.Sha256, zip, ct).ConfigureAwait(false))
-            return false;
         var staging = Path.Combine(work, "staging");
-        Extract(zip, staging);
-        if (!File.Exists(Path.Combine(staging, app.App.Config.Exe)))
-        {
-            app.Log.Log($"Pacchetto rifiutato: non contiene {app.App.Config.Exe}.");
+        if (!await StageAsync(p, Path.Combine(work, "update.zip"), staging, app.App.Config.Exe, app.Log, ct).ConfigureAwait(false))
             return false;
-        }
 
         app.Intent.Set(Intent.Updating);
         await app.Supervisor.StopAsync($"aggiornamento alla versione {p.Manifest.Version}").ConfigureAwait(false);
@@ -321,12 +307,22 @@ public sealed class WatchDogHost : IDisposable
             CopyMissing(dir, Path.Combine(target, Path.GetFileName(dir)));
     }
 
-    private static void Extract(string zip, string directory)
+    /// <summary>
+    /// Scarica il pacchetto verificandone l'SHA-256, lo estrae in <paramref name="staging"/> e
+    /// controlla che contenga l'eseguibile al primo livello.
+    /// </summary>
+    private async Task<bool> StageAsync((string ZipUrl, VersionManifest Manifest) package, string zip, string staging, string exe, IWatchDogLog log, CancellationToken ct)
     {
-        if (Directory.Exists(directory))
-            Directory.Delete(directory, true);
-        ZipFile.ExtractToDirectory(zip, directory);
+        if (!await new PackageDownloader(log, _http).DownloadVerifiedAsync(package.ZipUrl, package.Manifest.Sha256, zip, ct).ConfigureAwait(false))
+            return false;
+        if (Directory.Exists(staging))
+            Directory.Delete(staging, true);
+        ZipFile.ExtractToDirectory(zip, staging);
         File.Delete(zip);
+        if (File.Exists(Path.Combine(staging, exe)))
+            return true;
+        log.Log($"Pacchetto rifiutato: non contiene {exe}.");
+        return false;
     }
 
     private void StopSupervision()

@@ -60,16 +60,15 @@ public sealed class InstallMenu
 
     private MenuAction? AskInstall()
     {
-        List<AppChoice> selected;
+        List<AppChoice>? selected;
         while (true)
         {
             var answer = Ask("App da installare (numeri o id separati da virgole; Invio = quelle installate): ");
             if (answer is null)
                 return null;
-            var chosen = answer.Length == 0 ? _apps.Where(a => a.Installed).ToList() : Resolve(answer);
-            if (chosen is null)
+            selected = answer.Length == 0 ? _apps.Where(a => a.Installed).ToList() : Resolve(answer);
+            if (selected is null)
                 continue;
-            selected = chosen;
             if (AppSelection.IsValid(selected.Select(a => (a.Id, a.ExclusiveGroup)).ToList(), out var error))
                 break;
             _output.WriteLine(error);
