@@ -10,6 +10,7 @@ using Melmeza.Shop.Monitor.Win.Config;
 using Melmeza.Shop.Monitor.Win.Helpers;
 using Melmeza.Shop.Monitor.Win.Options;
 using Melmeza.Shop.WatchDog.Client;
+using Melmeza.Shop.WatchDog.Client.Contracts;
 using shortid;
 using shortid.Configuration;
 using Timer = System.Timers.Timer;
@@ -229,6 +230,7 @@ namespace Melmeza.Shop.Monitor.Win
                         var installFile = Path.Combine(downloadFolder, "monitor.zip");
                         if (updateChecker.Download(installFile))
                         {
+                            _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                             updateChecker.Apply(_params.Code, installFile, 5000);
                             return;
                         }

@@ -28,6 +28,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Melmeza.Shop.Sportello.ViewModels;
 using Melmeza.Shop.WatchDog.Client;
+using Melmeza.Shop.WatchDog.Client.Contracts;
 using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
 using MessageBox = System.Windows.MessageBox;
 using Timer = System.Timers.Timer;
@@ -894,6 +895,7 @@ namespace Melmeza.Shop.Sportello
 
                                 if (message)
                                 {
+                                    _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                                     updateChecker.Apply(_config.Code, fileDownload, 5000);
                                     return;
                                 }
@@ -926,6 +928,7 @@ namespace Melmeza.Shop.Sportello
                 var fileDownload = Path.Combine(dirdownload, "sportello.zip");
                 if (updateChecker.Download(fileDownload))
                 {
+                    _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                     updateChecker.Apply(_config.Code, fileDownload, 5000);
                     // The window is closed on the UI thread only after the update has been
                     // applied.

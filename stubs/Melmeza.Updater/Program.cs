@@ -1,8 +1,9 @@
-// Stub: sostituisce Melmeza.Updater.exe, l'updater esterno che sportello (003), server (006) e
-// totem (007) avviano da storage\updater con UpdateChecker.Apply. Attende --defer-ms, aspetta la
-// chiusura di --pid (e lo termina dopo --graceful-ms), copia --target in --backup, estrae --zip
-// sopra --target mantenendo i file esistenti che corrispondono a --preserve, riavvia --app.
-// Scrive solo gli errori, su stderr.
+// Stub: sostituisce Melmeza.Updater.exe, l'updater esterno che monitor (002), sportello (003),
+// server (006) e totem (007) avviano da storage\updater con UpdateChecker.Apply. Attende --defer-ms,
+// chiede a --pid di chiudere la finestra principale (e dopo --graceful-ms termina quel solo
+// processo), copia --target in --backup, estrae --zip sopra --target mantenendo i file esistenti che
+// corrispondono a --preserve (mai *.deps.json e *.runtimeconfig.json, che sono del pacchetto) e
+// lasciando com'è la cartella dell'updater, riavvia --app. Scrive solo gli errori, su stderr.
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -70,9 +71,11 @@ public static class Program
         catch (ArgumentException) { return; } // già chiuso
         using (process)
         {
+            // L'app attende l'updater come suo figlio: si chiude la sua finestra, poi il solo processo.
+            process.CloseMainWindow();
             if (!process.WaitForExit(gracefulMs))
             {
-                process.Kill(entireProcessTree: true);
+                process.Kill();
                 process.WaitForExit();
             }
         }
@@ -94,6 +97,7 @@ public static class Program
     {
         using var archive = ZipFile.OpenRead(zip);
         var root = Path.GetFullPath(target + Path.DirectorySeparatorChar);
+        var updaterDir = Path.GetFullPath(AppContext.BaseDirectory);
         foreach (var entry in archive.Entries)
         {
             var destination = Path.GetFullPath(Path.Combine(target, entry.FullName));
@@ -104,12 +108,18 @@ public static class Program
                 Directory.CreateDirectory(destination);
                 continue;
             }
-            if (File.Exists(destination) && preserve.Any(p => p.IsMatch(entry.Name)))
+            if (destination.StartsWith(updaterDir, StringComparison.OrdinalIgnoreCase))
+                continue;
+            if (File.Exists(destination) && preserve.Any(p => p.IsMatch(entry.Name)) && !IsPackageFile(entry.Name))
                 continue;
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             entry.ExtractToFile(destination, true);
         }
     }
+
+    /// <summary>deps.json e runtimeconfig.json descrivono la versione nuova: non si mantengono mai.</summary>
+    private static bool IsPackageFile(string name) =>
+        name.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase);
 
     private static Regex WildcardToRegex(string pattern) =>
         new("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);

@@ -1,5 +1,6 @@
-// Stub: sostituisce NReco.Logging.File (non servito dal registro), con il solo AddFile usato dal
-// monitor (002, App.xaml.cs). La scrittura su file passa a Serilog.Extensions.Logging.File.
+// Stub: sostituisce NReco.Logging.File (non servito dal registro), con il solo AddFile usato da
+// monitor (002), sportello (003) e totem (007) nei loro App.xaml.cs. La scrittura su file passa a
+// Serilog.Extensions.Logging.File.
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 

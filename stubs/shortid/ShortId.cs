@@ -1,5 +1,5 @@
 // Stub: sostituisce il pacchetto shortid (non servito dal registro), con i soli membri usati da
-// server (006) e totem (007): genera un codice casuale della lunghezza richiesta.
+// monitor (002), server (006) e totem (007): genera un codice casuale della lunghezza richiesta.
 using System.Security.Cryptography;
 using shortid.Configuration;
 

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Melmeza.Cloud.Domain.Shared;
 using Melmeza.Shop.Monitor.Win.Options;
 using System.Collections;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -114,25 +113,6 @@ public class UpdateChecker
         {
             _progress?.Report("Errore nel download del file " + zip_file);
             return false;
-        }
-    }
-
-    public void Apply(string zip_file)
-    {
-        ProcessStartInfo processStartInfo = new ProcessStartInfo();
-        processStartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\update.bat");
-        processStartInfo.UseShellExecute = true;
-        processStartInfo.WorkingDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage");
-        Collection<string> collection = new Collection<string>();
-        processStartInfo.Arguments = BuildArguments(collection);
-        _progress?.Report("Aggiornamernto programma in corso...");
-        try
-        {
-            Process.Start(processStartInfo);
-        }
-        catch
-        {
-            // ignored
         }
     }
 
@@ -260,24 +240,6 @@ public class UpdateChecker
 
         throw new InvalidOperationException("Impossibile determinare il percorso dell'eseguibile corrente");
     }
-
-    private string BuildArguments(Collection<string> argumentList)
-    {
-        StringBuilder argsBuilder = new StringBuilder();
-
-        if (argumentList?.Count > 0)
-        {
-
-            foreach (var arg in argumentList)
-            {
-                PasteArguments.AppendArgument(ref argsBuilder, arg);
-            }
-
-        }
-        return argsBuilder.ToString();
-    }
-
-
 }
 
 

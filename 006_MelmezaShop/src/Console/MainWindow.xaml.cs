@@ -28,6 +28,7 @@ using Melmeza.Shop.Console.Dialog;
 using Melmeza.Shop.Console.Helpers;
 using Melmeza.Shop.Console.SignalR;
 using Melmeza.Shop.WatchDog.Client;
+using Melmeza.Shop.WatchDog.Client.Contracts;
 using Melmeza.Shop.Service;
 using shortid;
 using shortid.Configuration;
@@ -244,6 +245,7 @@ public partial class MainWindow : Window
                     var ok = checker.Download(targetFile);
                     if (ok)
                     {
+                        _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                         checker.Apply(_paramsConfig.ShopCode!, targetFile, 5000);
                         return;
                     }
@@ -274,6 +276,7 @@ public partial class MainWindow : Window
             var ok = checker.Download(targetFile);
             if (ok)
             {
+                _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                 checker.Apply(_paramsConfig.ShopCode!, targetFile, 5000);
                 Dispatcher.Invoke(() =>
                 {

@@ -9,6 +9,7 @@ using Melmeza.Shop.Totem.Win.Config;
 using Melmeza.Shop.Totem.Win.Helper;
 using Melmeza.Shop.Totem.Win.Services;
 using Melmeza.Shop.WatchDog.Client;
+using Melmeza.Shop.WatchDog.Client.Contracts;
 using shortid;
 using shortid.Configuration;
 using System.Diagnostics;
@@ -561,6 +562,7 @@ namespace Melmeza.Shop.Totem.Win
                             if (updateChecker.Download(installFile))
                             {
                                 // Applica l'aggiornamento
+                                _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                                 updateChecker.Apply(_params.Code, installFile, 5000);
                                 return;
                             }
@@ -602,6 +604,7 @@ namespace Melmeza.Shop.Totem.Win
             if (updateChecker.Download(installFile))
             {
                 // Applica l'aggiornamento
+                _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                 updateChecker.Apply(_params.Code, installFile, 5000);
             }
             else if (_checkUpdateTimer != null)
