@@ -10,7 +10,7 @@ namespace Melmeza.Shop.Totem.Business;
 
 /// <summary>
 /// Stampante termica ESC/POS sulla porta seriale di <see cref="SerialParams"/>: il biglietto è
-/// inviato come immagine raster a 1 bit, alla larghezza massima della stampante se impostata.
+/// inviato come immagine raster a 1 bit, alla sua larghezza.
 /// </summary>
 [ComVisible(true)]
 [ClassInterface(ClassInterfaceType.AutoDual)]
@@ -46,11 +46,9 @@ public class SerialPrinter : TicketPrinter
     {
         using var stream = new MemoryStream(image);
         using var bitmap = new Bitmap(stream);
-        var width = _serial.MaxPrintingDots > 0 ? Math.Min(bitmap.Width, (_serial.MaxPrintingDots + 1) * 8) : bitmap.Width;
-        var scale = (double)bitmap.Width / width;
-        var data = Raster(width, (int)(bitmap.Height / scale), (x, y) =>
+        var data = Raster(bitmap.Width, bitmap.Height, (x, y) =>
         {
-            var c = bitmap.GetPixel((int)(x * scale), (int)(y * scale));
+            var c = bitmap.GetPixel(x, y);
             return c.A > 127 && (c.R * 299 + c.G * 587 + c.B * 114) / 1000 < 128;
         });
         lock (_lock)

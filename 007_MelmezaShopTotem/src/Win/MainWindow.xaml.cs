@@ -826,6 +826,8 @@ namespace Melmeza.Shop.Totem.Win
             dialog.Params = _params;
             dialog.ShowDialog();
 
+            // The old printer is released first, so a serial port it holds can be opened again.
+            _printer?.Dispose();
             try
             {
                 // The dialog writes its choice into _params, so the printer is built again from
@@ -838,6 +840,14 @@ namespace Melmeza.Shop.Totem.Win
             catch (Exception error)
             {
                 MessageBox.Show(this, "Impossibile aprire comunicazione con la stampante\n" + error.Message, "Errore", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+
+            // La pagina riceve la nuova stampante con lo stesso nome e si ricarica per usarla.
+            if (Browser.CoreWebView2 != null)
+            {
+                Browser.CoreWebView2.RemoveHostObjectFromScript("printer");
+                Browser.CoreWebView2.AddHostObjectToScript("printer", _printer);
+                Browser.Reload();
             }
         }
 

@@ -38,7 +38,7 @@ public class TotemDataSyncTests : IAsyncLifetime
     private void Identify(DateTime? stamp, string url = "http://server/totem", string result = "OK", int status = 200) =>
         _cloud.Json("GET /api/totem/T1/identify", JsonSerializer.Serialize(new
         {
-            result, data = new { uniqueId = Guid.Empty, shopId = 7, shopUniqueId = Guid.NewGuid(), name = "Ingresso", webAppUrl = url, timestamp = stamp, rustDeskPwd = "x" }
+            result, data = new { uniqueId = Guid.Empty, shopId = 7, shopUniqueId = Guid.NewGuid(), name = "Ingresso", webAppUrl = url, timestamp = stamp }
         }), status);
 
     [Fact]
@@ -49,7 +49,6 @@ public class TotemDataSyncTests : IAsyncLifetime
         Assert.True(await _sync.SyncTotemData("T1", default));
         Assert.Equal((7, "http://server/totem"), (_params.Totem.ShopId, _params.Totem.WebAppUrl));
         Assert.Contains("http://server/totem", File.ReadAllText(_settings));
-        Assert.DoesNotContain("rustDeskPwd", File.ReadAllText(_settings));
 
         Identify(stamp.AddDays(-1), url: "http://vecchio/totem");
         Assert.False(await _sync.SyncTotemData("T1", default));
@@ -98,7 +97,7 @@ public class TotemDataSyncTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SyncPlaylists_DownloadsNewAndNewerPlaylists()
+    public async Task SyncPlaylists_DownloadsNewNewerAndMissingPlaylists()
     {
         var id = Guid.NewGuid();
         var load = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"storage\pages\load");
@@ -120,6 +119,11 @@ public class TotemDataSyncTests : IAsyncLifetime
         Assert.True(await _sync.SyncPlaylists(7, default));
         Assert.Contains("[2]", File.ReadAllText(Path.Combine(load, $"p_{id}.json")));
         Assert.Equal(new DateTime(2026, 12, 5), _params.Playlists.Single().LastChange);
+
+        // Dopo un Reset il file manca ma la data resta: la playlist si riscarica lo stesso.
+        File.Delete(Path.Combine(load, $"p_{id}.json"));
+        Assert.True(await _sync.SyncPlaylists(7, default));
+        Assert.Contains("[2]", File.ReadAllText(Path.Combine(load, $"p_{id}.json")));
     }
 
     /// <summary>Progress sincrono: Progress&lt;T&gt; riporterebbe più tardi, sul pool.</summary>

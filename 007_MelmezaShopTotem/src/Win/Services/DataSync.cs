@@ -375,10 +375,11 @@ namespace Melmeza.Shop.Totem.Win.Services
                 }
                 else 
                 {
-                    // An existing playlist is refreshed only when both dates are present and the
-                    // cloud timestamp is newer. A stored entry with no LastChange is never
-                    // refreshed.
-                    if (playlistConfig.LastChange.HasValue && playlist.Timestamp.HasValue && playlistConfig.LastChange.Value < playlist.Timestamp.Value)
+                    // An existing playlist is refreshed when both dates are present and the cloud
+                    // timestamp is newer, or when its file is missing (Clean empties the folder and
+                    // keeps the dates).
+                    if ((playlistConfig.LastChange.HasValue && playlist.Timestamp.HasValue && playlistConfig.LastChange.Value < playlist.Timestamp.Value)
+                        || !File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"storage\pages\load", $"p_{playlist.UniqueId}.json")))
                     {
                         playlistConfig.LastChange = playlist.Timestamp;
                         changed = true;
