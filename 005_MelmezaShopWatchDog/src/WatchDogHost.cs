@@ -233,6 +233,8 @@ public sealed class WatchDogHost : IDisposable
         if (!await StageAsync(p, Path.Combine(work, "update.zip"), staging, app.App.Config.Exe, app.Log, ct).ConfigureAwait(false))
             return false;
 
+        // L'intento dell'app torna com'era: un'app chiusa di proposito resta chiusa.
+        var intent = app.Intent.Current;
         app.Intent.Set(Intent.Updating);
         await app.Supervisor.StopAsync($"aggiornamento alla versione {p.Manifest.Version}").ConfigureAwait(false);
         try
@@ -245,8 +247,9 @@ public sealed class WatchDogHost : IDisposable
         }
         finally
         {
-            app.Intent.Set(Intent.Normal);
-            app.Supervisor.StartNow("dopo l'aggiornamento");
+            app.Intent.Set(intent);
+            if (intent == Intent.Normal)
+                app.Supervisor.StartNow("dopo l'aggiornamento");
         }
     }
 

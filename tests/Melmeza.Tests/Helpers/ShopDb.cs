@@ -1,4 +1,5 @@
 using AutoMapper;
+using LiteDB;
 using Melmeza.Shop.Business.Automapper;
 using Melmeza.Shop.Business.Data;
 using Melmeza.Shop.Data.Entities;
@@ -10,6 +11,17 @@ public sealed class ShopDb : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("melmeza-db-").FullName;
     public IDatabaseContext Context { get; }
+
+    /// <summary>
+    /// LiteDB costruisce la mappatura di un tipo al primo uso, in modo non thread-safe: con le classi
+    /// di test in parallelo una query può trovarla ancora vuota ("Member ShiftId not found"). Qui la
+    /// mappatura di ogni entità del contesto si costruisce una volta, prima del primo database.
+    /// </summary>
+    static ShopDb()
+    {
+        foreach (var entity in typeof(LiteDatabaseContext).GetProperties().Select(p => p.PropertyType).Where(t => t.IsGenericType).Select(t => t.GetGenericArguments()[0]))
+            BsonMapper.Global.ToDocument(entity, Activator.CreateInstance(entity));
+    }
 
     public ShopDb()
     {

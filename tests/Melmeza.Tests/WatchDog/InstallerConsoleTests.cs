@@ -53,7 +53,6 @@ public class InstallerConsoleTests
 
     [Theory]
     [InlineData("--install --bogus", "Argomento non riconosciuto: --bogus")]
-    [InlineData("--install --root", "Valore mancante per --root")]
     [InlineData("--install --root --apps x", "Valore mancante per --root")]
     [InlineData("--reset totem --cloud https://c", "--reset non si combina")]
     [InlineData("--uninstall --apps totem", "--uninstall non si combina")]

@@ -30,7 +30,7 @@ public class UpdateTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AppUpdate_SwapsTheFilesKeepsStorageSetsTheCloudAndRestarts()
+    public async Task AppUpdate_SwapsTheFilesKeepsStorageSetsTheCloudAndRestartsOnlyARunningApp()
     {
         _env.AddApp("totem", ("lib.dll", "old"), ("old-only.txt", "x"), ("storage/config/settings.json", "mio"),
             ("appsettings.Production.json", """{"Cloud":{"Url":"https://vecchio/"}}"""));
@@ -63,6 +63,15 @@ public class UpdateTests : IAsyncLifetime
         _env.System.Versions[Path.Combine(dir, "totem.exe")] = new Version(1, 2, 0, 0);
         Assert.Empty((await host.CheckAllForUpdatesAsync("di nuovo")).UpdatedApps);
         Assert.Single(_cloud.Requests, r => r.Path == "/totem/base.zip");
+
+        // App chiusa di proposito: l'aggiornamento ne cambia i file ma non la riavvia.
+        host.Handle("totem", new WatchDogRequest { Type = WatchDogRequestType.SetIntent, Intent = Intent.PlannedShutdown });
+        _env.System.Running(Path.Combine(dir, "totem.exe"))!.Exit(0);
+        Publish("totem", "1.3.0.0", Packages.Zip(("totem.exe", "newer")));
+        Assert.Equal(["App totem"], (await host.CheckAllForUpdatesAsync("app chiusa")).UpdatedApps);
+        Assert.Equal("newer", File.ReadAllText(Path.Combine(dir, "totem.exe")));
+        Assert.Equal(2, _env.System.Starts.Count);
+        Assert.Contains("\"Intent\":1", File.ReadAllText(Path.Combine(_env.BaseDir, "state", "totem", "intent.json")));
     }
 
     [Fact]

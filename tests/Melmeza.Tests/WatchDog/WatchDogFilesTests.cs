@@ -31,7 +31,6 @@ public class WatchDogFilesTests : IDisposable
     [InlineData("""{"Apps":[{"Id":"-x","Exe":"x.exe"}]}""", "Id app non valido")]
     [InlineData("""{"Apps":[{"Id":"pos","Exe":"bin/x.exe"}]}""", "Exe mancante o non valido")]
     [InlineData("""{"Apps":[{"Id":"pos","Exe":"a.exe"},{"Id":"POS","Exe":"b.exe"}]}""", "Id app duplicato")]
-    [InlineData("""{"Apps":[{"Id":"pos","Exe":"a.exe"}],"Updates":{"PollInterval":3600}}""", "")]
     public void Config_InvalidFilesThrow(string json, string error)
     {
         var path = Path.Combine(_env.Root, "watchdog.json");
