@@ -826,7 +826,7 @@ namespace Melmeza.Shop.Totem.Win
             dialog.Params = _params;
             dialog.ShowDialog();
 
-            // The old printer is released first, so a serial port it holds can be opened again.
+            // La stampante vecchia si rilascia prima, così una porta seriale che tiene si può riaprire.
             _printer?.Dispose();
             try
             {
