@@ -40,10 +40,11 @@ namespace Melmeza.Shop.Monitor.Win
                 .Build();
 
             // WebView2 abilita l'autoplay dei media senza interazione dell'utente e tollera
-            // contenuti HTTP misti. --disable-features=... evita il model
+            // contenuti HTTP misti; la pagina locale (file://) legge i file scaricati accanto a sé.
+            // --disable-features=... evita il model
             // download AI e l'enumerazione WebUSB; --disable-usb-keyboard-detect disattiva anche
             // la detect della tastiera USB.
-            var browserArguments = "--autoplay-policy=no-user-gesture-required --disable-features=OptimizationGuideModelExecution,msEdgeModelExecution,EdgeModelExecutionManager,OptimizationGuideOnDeviceModel,WebUSB --disable-usb-keyboard-detect --allow-running-insecure-content --disable-web-security";
+            var browserArguments = "--autoplay-policy=no-user-gesture-required --disable-features=OptimizationGuideModelExecution,msEdgeModelExecution,EdgeModelExecutionManager,OptimizationGuideOnDeviceModel,WebUSB --disable-usb-keyboard-detect --allow-running-insecure-content --allow-file-access-from-files";
             BrowserArguments = browserArguments;
             Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", browserArguments);
 
@@ -141,9 +142,9 @@ namespace Melmeza.Shop.Monitor.Win
                 var legacy = System.IO.Path.Combine(oldPath, "settings.json");
                 if (System.IO.File.Exists(legacy))
                 {
-                    // Archivio precedente nella cartella Config\: leggi e rimuovi la cartella.
-                    try { JsonConvert.PopulateObject(System.IO.File.ReadAllText(legacy), param); } catch (Exception ex) { }
-                    System.IO.Directory.Delete(oldPath, true);
+                    // Archivio precedente nella cartella Config\: leggi e rimuovi la cartella; se non si
+                    // legge, la cartella resta.
+                    try { JsonConvert.PopulateObject(System.IO.File.ReadAllText(legacy), param); System.IO.Directory.Delete(oldPath, true); } catch (Exception ex) { }
                 }
                 else if (System.IO.File.Exists(System.IO.Path.Combine(storageDir, "code.dat")))
                 {

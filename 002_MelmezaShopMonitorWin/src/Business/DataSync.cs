@@ -182,14 +182,14 @@ namespace Melmeza.Shop.Monitor.Win.Business
                         // they are not downloaded.
                         if (!string.IsNullOrWhiteSpace(asset.Container) && !string.IsNullOrWhiteSpace(asset.BlobName))
                         {
-                            // The local folder for the comparison is the first segment of the
-                            // asset Uri, with "storage" used when the Uri has no segments. For
-                            // example, Uri "/storage/a.jpg" with BlobName "img/a.jpg" gives
-                            // pages\storage\img\a.jpg. The match is an exact, case-sensitive
+                            // The local path for the comparison is the one the download below
+                            // writes: the directory part of the Uri plus the last segment of
+                            // BlobName. For example, Uri "/storage/img/a.jpg" with BlobName "a.jpg"
+                            // gives pages\storage\img\a.jpg. The match is an exact, case-sensitive
                             // string comparison.
-                            var container = asset.Uri.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault("storage");
+                            var localDirectory = Path.GetDirectoryName(asset.Uri.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
 
-                            var localPreview = Path.Combine(destinationDirectory, container, asset.BlobName).Replace('/', Path.DirectorySeparatorChar);
+                            var localPreview = Path.Combine(destinationDirectory, localDirectory, Path.GetFileName(asset.BlobName));
                             if (file == localPreview)
                             {
                                 isPresent = true;
@@ -197,6 +197,10 @@ namespace Melmeza.Shop.Monitor.Win.Business
                             }
                         }
                     }
+
+                    // A cancelled match leaves isPresent unknown, so the file is kept.
+                    if (cancellationToken.IsCancellationRequested)
+                        break;
 
                     // A file that cannot be deleted, for example while in use, is logged and kept,
                     // and the cleanup goes on with the next file.
@@ -273,7 +277,6 @@ namespace Melmeza.Shop.Monitor.Win.Business
                             progress.Report($"Download media {current}/{json.Data.Length} in corso...\n {asset.BlobName} ");
                         }
 
-                        changes = true;
                         using var httpClient = new HttpClient();
                         // This is standard Uri resolution. A Uri starting with '/' replaces any
                         // path on the base URL, and an absolute asset Uri replaces the base
@@ -285,9 +288,10 @@ namespace Melmeza.Shop.Monitor.Win.Business
                             current, json.Data.Length, asset.BlobName, fileUrl,
                             File.Exists(destinationPath) ? "hash diverso" : "non presente in locale");
 
-                        // FileMode.Create truncates the existing copy before the response is read.
-                        // FileShare.None blocks other readers until the stream is disposed.
-                        using var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                        // The media is written to a ".part" file that replaces the existing copy only
+                        // once complete: an error status, a network error or a cancellation leave the
+                        // previous copy in place.
+                        var partialPath = destinationPath + ".part";
                         using (var fileResponse = await httpClient.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                         {
                             if (cancellationToken.IsCancellationRequested)
@@ -295,14 +299,17 @@ namespace Melmeza.Shop.Monitor.Win.Business
 
                             var contentLength = fileResponse.Content.Headers.ContentLength;
 
-                            // A non-success status is only logged, and the response body is still
-                            // copied to the file below.
+                            // A non-success status is logged and the media is skipped.
                             if (!fileResponse.IsSuccessStatusCode)
                             {
                                 _logger.LogWarning("SyncAssets: download {Uri} risposta {StatusCode} (Content-Type={ContentType}, {ContentLength} byte)",
                                     fileUrl, (int)fileResponse.StatusCode, fileResponse.Content.Headers.ContentType, contentLength);
+                                current++;
+                                continue;
                             }
 
+                            // FileShare.None blocks other readers until the stream is disposed.
+                            using var fileStream = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None);
                             using var download = await fileResponse.Content.ReadAsStreamAsync();
 
                             // Chunked copying is used only when progress can be shown against a
@@ -321,9 +328,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
 
                                 while (true)
                                 {
-                                    // Cancelling keeps the bytes written so far and falls through
-                                    // to the completion log. The outer loop then stops at its next
-                                    // check.
+                                    // Cancelling stops the copy, and the partial file is not used.
                                     if (cancellationToken.IsCancellationRequested)
                                         break;
 
@@ -337,11 +342,17 @@ namespace Melmeza.Shop.Monitor.Win.Business
                                     progress.Report($"Download media {current}/{json.Data.Length} in corso...\n {asset.BlobName} \n {totalBytesRead} di {contentLength}");
                                 }
                             }
+
+                            if (cancellationToken.IsCancellationRequested)
+                                return false;
+
+                            // The stream is still open here, so Length is the number of bytes written.
+                            _logger.LogInformation("SyncAssets: download {BlobName} completato in {ElapsedMs} ms ({Bytes} byte)",
+                                asset.BlobName, downloadStopwatch.ElapsedMilliseconds, fileStream.Length);
                         }
 
-                        // The stream is still open here, so Length is the number of bytes written.
-                        _logger.LogInformation("SyncAssets: download {BlobName} completato in {ElapsedMs} ms ({Bytes} byte)",
-                            asset.BlobName, downloadStopwatch.ElapsedMilliseconds, fileStream.Length);
+                        File.Move(partialPath, destinationPath, true);
+                        changes = true;
                     }
 
                     current++;
@@ -528,7 +539,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
                     {
                         Id = playlist.UniqueId,
                         Name = playlist.Name,
-                        LastChange = playlist.LastChange
+                        LastChange = playlist.Timestamp
                     };
 
                     _params.Playlists.Add(playlistConfig);

@@ -80,24 +80,35 @@ public class MonitorDataSyncTests : IAsyncLifetime
         var (a, b) = (Bytes("primo"), Bytes(new string('b', 1000)));
         _cloud.Bytes("GET /storage/a.png", a);
         _cloud.Bytes("GET /storage/b.mp4", b);
-        Serve(Asset("/storage/a.png", a), Asset("/../fuori.png", a));
+        _cloud.Bytes("GET /storage/sub/c.png", a);
+        Serve(Asset("/storage/a.png", a), Asset("/storage/sub/c.png", a), Asset("/../fuori.png", a));
 
         Assert.True(await _sync.SyncAssets(9, default));
         Assert.Equal("primo", File.ReadAllText(Path.Combine(Pages, "storage", "a.png")));
         Assert.False(File.Exists(Path.Combine(Pages, "..", "fuori.png")));
         Assert.Equal("?PageSize=2000&shop=9", _cloud.Requests.First().Query);
 
-        // Già presente con lo stesso hash: nulla da scaricare; un file non più elencato si cancella.
+        // Già presente con lo stesso hash, anche in una sottocartella dell'Uri: nulla da scaricare;
+        // un file non più elencato si cancella.
         File.WriteAllText(Path.Combine(Pages, "storage", "vecchio.jpg"), "x");
         Assert.False(await _sync.SyncAssets(9, default));
         Assert.False(File.Exists(Path.Combine(Pages, "storage", "vecchio.jpg")));
         Assert.Single(_cloud.Requests, r => r.Path == "/storage/a.png");
+        Assert.Single(_cloud.Requests, r => r.Path == "/storage/sub/c.png");
 
-        // Annullata durante il primo download: il secondo media non si scarica.
+        // Un errore del server sul download lascia la copia precedente.
+        File.WriteAllText(Path.Combine(Pages, "storage", "a.png"), "locale");
+        _cloud.Bytes("GET /storage/a.png", Bytes("errore"), 500);
+        await _sync.SyncAssets(9, default);
+        Assert.Equal("locale", File.ReadAllText(Path.Combine(Pages, "storage", "a.png")));
+
+        // Annullata durante il primo download: la copia precedente resta e il secondo media non si scarica.
         File.Delete(Path.Combine(Pages, "storage", "a.png"));
+        File.WriteAllText(Path.Combine(Pages, "storage", "b.mp4"), "vecchio");
         Serve(Asset("/storage/b.mp4", b), Asset("/storage/a.png", a));
         using var cts = new CancellationTokenSource();
         await _sync.SyncAssets(9, cts.Token, new CancelOnBytes(cts));
+        Assert.Equal("vecchio", File.ReadAllText(Path.Combine(Pages, "storage", "b.mp4")));
         Assert.False(File.Exists(Path.Combine(Pages, "storage", "a.png")));
     }
 
