@@ -378,7 +378,9 @@ namespace Melmeza.Shop.Sportello
             _logger.LogInformation("WaitDataFromCloud");
 
             // The timer is one-shot and first fires after 10 ms, so the Cloud sync runs off the UI
-            // thread almost at once. Each retry sets a new interval and starts it again.
+            // thread almost at once. Each retry sets a new interval and starts it again. A timer
+            // left from a previous code is released first, so its retry does not run too.
+            _waitDataTimer?.Dispose();
             _waitDataTimer = new Timer
             {
                 Enabled = true,

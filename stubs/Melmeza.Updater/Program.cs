@@ -71,7 +71,7 @@ public static class Program
         catch (ArgumentException) { return; } // già chiuso
         using (process)
         {
-            // L'app attende l'updater come suo figlio: si chiude la sua finestra, poi il solo processo.
+            // Si chiude la finestra dell'app, poi, se serve, il suo solo processo (l'updater può essere suo figlio).
             process.CloseMainWindow();
             if (!process.WaitForExit(gracefulMs))
             {

@@ -30,9 +30,10 @@ public class AvanzaCommand : ICommand
         if (!string.IsNullOrWhiteSpace(key))
         {
             var parts = key.Split('+');
-            // An unparsed modifier becomes ModifierKeys.None below.
-            var mod = new ModifierKeysConverter().ConvertFromString(parts[0]) as ModifierKeys?;
-            var k = new KeyConverter().ConvertFromString(parts[1]) as Key?;
+            // An unparsed modifier becomes ModifierKeys.None below;
+            // a key given without a modifier has none.
+            var mod = parts.Length > 1 ? new ModifierKeysConverter().ConvertFromString(parts[0]) as ModifierKeys? : null;
+            var k = new KeyConverter().ConvertFromString(parts.Length > 1 ? parts[1] : parts[0]) as Key?;
             if (k.HasValue)
             {
                 Gesture = new KeyGesture(k.Value, mod.GetValueOrDefault());

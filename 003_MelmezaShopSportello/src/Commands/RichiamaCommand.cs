@@ -32,9 +32,10 @@ public class RichiamaCommand : ICommand
         if (!string.IsNullOrWhiteSpace(key))
         {
             var parts = key.Split('+');
-            // An unparsed modifier gives null, which becomes ModifierKeys.None below.
-            var mod = new ModifierKeysConverter().ConvertFromString(parts[0]) as ModifierKeys?;
-            var k = new KeyConverter().ConvertFromString(parts[1]) as Key?;
+            // An unparsed modifier gives null, which becomes ModifierKeys.None below;
+            // a key given without a modifier has none.
+            var mod = parts.Length > 1 ? new ModifierKeysConverter().ConvertFromString(parts[0]) as ModifierKeys? : null;
+            var k = new KeyConverter().ConvertFromString(parts.Length > 1 ? parts[1] : parts[0]) as Key?;
             // Without a recognised key no gesture is created.
             if (k.HasValue)
             {
@@ -67,7 +68,7 @@ public class RichiamaCommand : ICommand
             if (TicketId.HasValue)
                 await _proxy.Recall(TicketId.Value);
         }
-        catch
+        finally
         {
             // At most one window is active at a time, so this finds one or none.
             var maxiWindow = Application.Current.Windows.OfType<MainWindow>().SingleOrDefault(x => x.IsActive);

@@ -232,7 +232,8 @@ public class DeskHubProxy
     }
 
     /// <summary>
-    /// A null result can mean no connection, a failed invoke, or a null returned by the server.
+    /// A null result can mean no connection, a failed invoke (logged), or a null returned by the
+    /// server.
     /// </summary>
     public async Task<Guid?> Call(Guid? idService)
     {
@@ -244,8 +245,9 @@ public class DeskHubProxy
             var result = await _connection.InvokeAsync<Guid?>("Call", idService);
             return result;
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Chiamata del prossimo biglietto non riuscita");
             return null;
         }
     }
@@ -259,15 +261,16 @@ public class DeskHubProxy
             var result = await _connection.InvokeAsync<Guid?>("Call_v2", idServices);
             return result;
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Chiamata del prossimo biglietto non riuscita");
             return null;
         }
     }
 
 
     /// <summary>
-    /// Recall, Reload and Cancel swallow every failure and give the caller no signal.
+    /// Recall, Reload and Cancel log every failure and give the caller no signal.
     /// </summary>
     public async Task Recall(Guid idTicket)
     {
@@ -276,8 +279,9 @@ public class DeskHubProxy
             if (_connection != null)
                 await _connection.InvokeAsync("Recall", idTicket);
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Richiamo del biglietto non riuscito");
         }
     }
 
@@ -288,8 +292,9 @@ public class DeskHubProxy
             if (_connection != null)
                 await _connection.InvokeAsync("Reload");
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Ricarica dei dati non riuscita");
         }
     }
 
@@ -300,8 +305,9 @@ public class DeskHubProxy
             if (_connection != null)
                 await _connection.InvokeAsync("Cancel", idTicket);
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogWarning(ex, "Annullamento del biglietto non riuscito");
         }
     }
 

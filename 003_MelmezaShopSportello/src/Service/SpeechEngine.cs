@@ -72,11 +72,11 @@ public sealed class SpeechEngine : IDisposable
     {
         var codeOut = new StringBuilder();
         var numberStarted = false;
-        // "A12" becomes "A!12". Only the first qualifying digit gets '!', so "A12B3" becomes
-        // "A!12B3". A null code gives an empty code.
+        // "A12" becomes "A!12" and "A07" becomes "A!07". Only the first digit gets '!', so "A12B3"
+        // becomes "A!12B3". A null code gives an empty code.
         foreach (var ch in ticket.Code ?? string.Empty)
         {
-            if (!numberStarted && ch > '0' && ch <= '9')
+            if (!numberStarted && ch >= '0' && ch <= '9')
             {
                 numberStarted = true;
                 codeOut.Append('!');

@@ -115,9 +115,9 @@ public class WindowFinder : IDisposable
             // Rilevamento chiusura della target window
             if (eventType == NativeMethods.EVENT_OBJECT_DESTROY)
             {
-                // Only the current target's handle raises TargetClosed; destroy events for other
-                // windows are ignored.
-                if (current != null && current.WindowId == hwnd)
+                // Only the current target's window itself (OBJID_WINDOW, CHILDID_SELF) raises
+                // TargetClosed; destroy events for other windows and for its child objects are ignored.
+                if (current != null && current.WindowId == hwnd && idObject == 0 && idChild == 0)
                     OnTargetClosed(current);
                 return;
             }
@@ -269,12 +269,15 @@ public class WindowFinder : IDisposable
 
     private void InvokeOnUiThread(Action action)
     {
+        // A handler that already ran and threw is not run again by the fallback below.
+        var invoked = false;
+        void Run() { invoked = true; action(); }
         try
         {
             if (_dispatcher != null)
             {
                 if (_dispatcher.CheckAccess())
-                    action();
+                    Run();
                 else
                     _dispatcher.BeginInvoke(action);
             }
@@ -285,10 +288,10 @@ public class WindowFinder : IDisposable
             else
             {
                 // With no dispatcher or context, the handler runs on the hook thread.
-                action();
+                Run();
             }
         }
-        catch (Exception ex) { _logger?.LogWarning(ex, "[WindowFinder] InvokeOnUiThread: {Message}", ex.Message); try { action(); } catch { } }
+        catch (Exception ex) { _logger?.LogWarning(ex, "[WindowFinder] InvokeOnUiThread: {Message}", ex.Message); if (!invoked) try { action(); } catch { } }
     }
 
     /// <summary>

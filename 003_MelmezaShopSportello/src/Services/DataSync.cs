@@ -80,7 +80,11 @@ namespace Melmeza.Shop.Sportello.Services
       RestResponse response;
       try
       {
-        response = await _restClient.GetAsync(request, cancellationToken);
+        response = await _restClient.ExecuteGetAsync(request, cancellationToken);
+        // An HTTP error reply reaches the status check below; network failures and timeouts
+        // arrive as a non-Completed status without an HTTP status and are thrown here.
+        if (response.ResponseStatus != ResponseStatus.Completed && response.StatusCode == 0)
+          throw response.ErrorException ?? new System.Net.Http.HttpRequestException(response.ErrorMessage);
       }
       catch (Exception exc) when (!cancellationToken.IsCancellationRequested)
       {

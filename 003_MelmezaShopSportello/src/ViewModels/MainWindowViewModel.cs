@@ -185,6 +185,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             UpdateEnabledQueueTotal(0);
             MaxiServices.Clear();
+            Badge = string.Empty;
             ServicesVisible = false;
             return;
         }

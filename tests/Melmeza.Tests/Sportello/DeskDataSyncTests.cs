@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Melmeza.Cloud.Domain.Shared.WebApi;
 using Melmeza.Shop.Sportello.Config;
+using Melmeza.Shop.Sportello.Helpers;
 using Melmeza.Shop.Sportello.Options;
 using Melmeza.Shop.Sportello.Services;
 using Melmeza.Tests.Helpers;
@@ -69,6 +70,14 @@ public class DeskDataSyncTests : IAsyncLifetime
         Identify(null, result: "KO");
         Assert.Equal(DeskSyncResult.None, await _sync.SyncDeskData("S1", 5, default));
         Assert.Equal(DeskSyncResult.None, await _sync.SyncDeskData("ALTRO", 5, default));
+        _cloud.Json("GET /api/desk/S1/identify", "{}", 500);
+        Assert.Equal(DeskSyncResult.None, await _sync.SyncDeskData("S1", 5, default));
+
+        // Cloud non raggiungibile: l'errore arriva al chiamante, che usa il server salvato.
+        var closed = new CloudStub();
+        var url = closed.Url;
+        await closed.DisposeAsync();
+        await Assert.ThrowsAnyAsync<Exception>(() => NewSync(url).SyncDeskData("S1", 5, default));
     }
 
     [Fact]
@@ -102,6 +111,20 @@ public class DeskDataSyncTests : IAsyncLifetime
         Assert.True((await _sync.SyncDeskData("S1", 5, default)).SettingsApplied);
         Assert.True(_params.Settings!.MaxiMode);
         Assert.Single(_cloud.Requests, r => r.Method == "PUT");
+    }
+
+    [Fact]
+    public void UpdateDownload_SavesThePackageOnlyOnSuccess()
+    {
+        var zip = Path.Combine(_dir, "sportello.zip");
+        var checker = new UpdateChecker(new CloudOptions { Url = _cloud.Url, UpdateUrl = "update/sportello.zip" });
+        _cloud.Bytes("GET /update/sportello.zip", [1, 2, 3]);
+        Assert.True(checker.Download(zip));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(zip));
+
+        _cloud.Bytes("GET /update/sportello.zip", "errore"u8.ToArray(), 404);
+        Assert.False(checker.Download(zip));
+        Assert.False(File.Exists(zip));
     }
 
     [Fact]

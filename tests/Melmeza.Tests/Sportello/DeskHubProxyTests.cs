@@ -66,6 +66,6 @@ public class DeskHubProxyTests
         Assert.Equal("Serviamo il numero A!12B3, banco Qup. A!12B3",
             SpeechEngine.BuildSentence(pattern, new TicketModel { Code = "A12B3", DeskName = "CUP" }));
         Assert.Equal("Serviamo il numero , banco 4. ", SpeechEngine.BuildSentence(pattern, new TicketModel { DeskName = "4" }));
-        Assert.Equal("{CODE} A0!7", SpeechEngine.BuildSentence("{CODE} {code}", new TicketModel { Code = "A07" }));
+        Assert.Equal("{CODE} A!07", SpeechEngine.BuildSentence("{CODE} {code}", new TicketModel { Code = "A07" }));
     }
 }

@@ -73,6 +73,8 @@ public class UpdateChecker
                 httpRequest.RequestUri = new Uri(_cloudConfig.Url + _cloudConfig.UpdateUrl);
                 httpRequest.Method = HttpMethod.Get;
                 var httpResponse = httpClient.Send(httpRequest);
+                // An error reply is not an update package: it ends in the catch below.
+                httpResponse.EnsureSuccessStatusCode();
 
                 int num = 0;
                 int num2 = 0;
@@ -162,14 +164,14 @@ public class UpdateChecker
             "--code",   Q(code) // opzionale
         };
 
-        // Avvio silenzioso: cattura stdout/stderr
+        // Avvio silenzioso: cattura stderr senza attendere l'updater, che attende la chiusura di
+        // questo processo
         var psi = new ProcessStartInfo
         {
             FileName = updaterExe,
             Arguments = string.Join(" ", args),
             WorkingDirectory = updaterDir,
             UseShellExecute = false, // necessario per Redirect*
-            RedirectStandardOutput = true,
             RedirectStandardError = true,
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden
@@ -177,12 +179,16 @@ public class UpdateChecker
 
         try
         {
-            using var p = Process.Start(psi);
-
-            var stderr = p?.StandardError.ReadToEnd() ?? "";
-
-            if (!string.IsNullOrWhiteSpace(stderr))
-                _logger?.LogWarning("[Updater STDERR] {StdErr}", stderr);
+            var p = Process.Start(psi);
+            if (p != null)
+            {
+                p.ErrorDataReceived += (_, e) =>
+                {
+                    if (!string.IsNullOrWhiteSpace(e.Data))
+                        _logger?.LogWarning("[Updater STDERR] {StdErr}", e.Data);
+                };
+                p.BeginErrorReadLine();
+            }
         }
         catch (System.ComponentModel.Win32Exception ex)
         {
