@@ -87,7 +87,8 @@ internal class Program
             .ToList();
 
         using var cts = new CancellationTokenSource();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => cts.Cancel();
+        // After a normal shutdown the token is already cancelled and disposed when ProcessExit fires.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (!cts.IsCancellationRequested) cts.Cancel(); };
         // Setting e.Cancel keeps Ctrl+C from killing the process at once, so the normal shutdown
         // path below still disposes the tray and the pipe servers.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };

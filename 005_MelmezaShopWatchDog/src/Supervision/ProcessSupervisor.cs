@@ -211,6 +211,7 @@ public sealed class ProcessSupervisor : IDisposable
 
         _logger.Log($"Nessun heartbeat da {elapsed.TotalSeconds:F0}s (soglia {_supervision.HeartbeatTimeout.TotalSeconds:F0}s): app considerata bloccata, forzo il riavvio (PID {_process.Id}).");
         KillProcess(_process, "freeze rilevato");
+        _process.Dispose();
         _process = null;
         _processStartedUtc = null;
 
@@ -379,6 +380,7 @@ public sealed class ProcessSupervisor : IDisposable
 
         lock (_lock)
         {
+            _process?.Dispose();
             _process = null;
             _processStartedUtc = null;
             // Clearing the scheduled restart keeps Tick from spawning on its own after an explicit
