@@ -165,16 +165,17 @@ namespace Melmeza.Shop.Console
                 var oldSettingsFile = Path.Combine(configFolder, "settings.json");
                 if (File.Exists(oldSettingsFile))
                 {
+                    // The old folder is removed once its file is read; a file that cannot be parsed
+                    // stays there. The migration runs only once either way, since the settings are
+                    // saved below.
                     try
                     {
                         JsonConvert.PopulateObject(File.ReadAllText(oldSettingsFile), settings);
+                        Directory.Delete(configFolder, true);
                     }
                     catch (Exception)
                     {
                     }
-                    // The old folder is removed even if its file could not be parsed, so this
-                    // migration runs only once.
-                    Directory.Delete(configFolder, true);
                 }
                 else if (File.Exists(Path.Combine(storageConfigFolder, "code.dat")))
                 {

@@ -74,7 +74,17 @@ public partial class MainWindow : Window
         _proxy = proxy;
         _proxy.DoUpgrade.Subscribe(async model =>
         {
-            await Upgrade();
+            // Il gestore gira sul thread della connessione: un errore si registra qui e il
+            // controllo periodico degli aggiornamenti riparte.
+            try
+            {
+                await Upgrade();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Errore nella procedura di aggiornamento");
+                _checkUpdateTimer.Start();
+            }
         });
 
         _uploadDataTimer = new DispatcherTimer(DispatcherPriority.Normal);
@@ -114,6 +124,9 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_paramsConfig.ShopCode))
         {
             _paramsConfig.ShopCode = ShortId.Generate(new GenerationOptions(useNumbers: true, useSpecialCharacters: false, length: 8));
+            // Il codice generato resta lo stesso ai riavvii.
+            _paramsConfig.Save();
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage/config", "code.dat"), _paramsConfig.ShopCode);
         }
 
         ServerCodeText.Text = _paramsConfig.ShopCode;
@@ -370,8 +383,9 @@ public partial class MainWindow : Window
     {
         if (_host != null)
         {
-            _host.StopAsync();
+            _host.StopAsync().Wait();
             _host.Dispose();
+            _host = null;
         }
     }
 
@@ -440,7 +454,10 @@ public partial class MainWindow : Window
                 _dataContext.Tickets.DeleteMany(t => t.ShiftId == s.UniqueId);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Errore nell'invio dei dati al Cloud o nella pulizia dei biglietti");
+        }
 
         _uploadDataTimer.Start();
     }

@@ -6,8 +6,9 @@ namespace Melmeza.Shop.Helpers;
 public class NetworkHelper
 {
     /// <summary>
-    /// Returns IPv4 addresses of interfaces that are up, are neither loopback nor tunnel, and have
-    /// at least one gateway. The array is empty when no interface qualifies.
+    /// Returns IPv4 addresses of interfaces that are up, are neither loopback, tunnel nor virtual
+    /// machine adapters (by hardware address), and have at least one gateway. The array is empty
+    /// when no interface qualifies.
     /// </summary>
     public static IPAddress[] GetIpAddress()
     {
@@ -29,14 +30,16 @@ public class NetworkHelper
                 continue;
             }
 
+            // The prefixes are compared with the hardware address, written as "00:0C:29:...".
+            var hardwareAddress = BitConverter.ToString(network.GetPhysicalAddress().GetAddressBytes()).Replace('-', ':');
             var isVbox = false;
             foreach (var addr in vboxAddresses)
-                if (network.Id.StartsWith(addr))
+                if (hardwareAddress.StartsWith(addr))
                     isVbox = true;
 
             if (isVbox)
             {
-                break;
+                continue;
             }
 
             // An interface with no gateway contributes nothing, even if it has addresses.

@@ -140,8 +140,9 @@ public class ServerHubProxy
 
                 if (m.Shop != null)
                 {
-                    // Status returns without sending when disconnected and swallows send errors.
-                    this.Status(_deviceContext.GetStatus(m.Shop.UniqueId)).Wait();
+                    // Status returns without sending when disconnected and swallows send errors. It is
+                    // not waited for: its reply arrives on the receive loop that runs this handler.
+                    _ = this.Status(_deviceContext.GetStatus(m.Shop.UniqueId));
                 }
 
             }

@@ -111,8 +111,8 @@ namespace Melmeza.Shop.Totem.Win
                 var legacy = Path.Combine(oldPath, "settings.json");
                 if (File.Exists(legacy))
                 {
-                    try { JsonConvert.PopulateObject(File.ReadAllText(legacy), param); } catch (Exception) { }
-                    Directory.Delete(oldPath, true);
+                    // La cartella Config\ si rimuove solo se il file si legge; altrimenti resta.
+                    try { JsonConvert.PopulateObject(File.ReadAllText(legacy), param); Directory.Delete(oldPath, true); } catch (Exception) { }
                 }
                 else if (File.Exists(codePath))
                 {
