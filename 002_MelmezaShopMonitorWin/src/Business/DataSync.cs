@@ -542,25 +542,31 @@ namespace Melmeza.Shop.Monitor.Win.Business
                         LastChange = playlist.Timestamp
                     };
 
-                    _params.Playlists.Add(playlistConfig);
-                    changed = true;
                     _logger.LogInformation("SyncPlaylists: nuova playlist '{Name}' ({Id})", playlist.Name, playlist.UniqueId);
-                    await SyncPlaylist(playlist.UniqueId, cancellationToken);
+                    // The entry is recorded only once its items are downloaded, so a cancelled or
+                    // failed download is tried again at the next sync.
+                    if (await SyncPlaylist(playlist.UniqueId, cancellationToken))
+                    {
+                        _params.Playlists.Add(playlistConfig);
+                        changed = true;
+                    }
 
                 }
                 else
                 {
                     // A download happens when the cloud timestamp is newer or the local file is
-                    // missing. LastChange is updated in memory first, and it is only persisted by
-                    // the Save below, which an exception from SyncPlaylist skips.
+                    // missing. LastChange is updated only once the items are downloaded, and it is
+                    // persisted by the Save below.
                     if ((playlistConfig.LastChange < playlist.Timestamp) || !File.Exists(destinationPath))
                     {
                         _logger.LogInformation("SyncPlaylists: playlist '{Name}' ({Id}) da aggiornare - LastChange locale={Local}, Cloud={Remote}, FilePresente={FileExists}",
                             playlist.Name, playlist.UniqueId, playlistConfig.LastChange, playlist.Timestamp, File.Exists(destinationPath));
 
-                        playlistConfig.LastChange = playlist.Timestamp;
-                        changed = true;
-                        await SyncPlaylist(playlist.UniqueId, cancellationToken);
+                        if (await SyncPlaylist(playlist.UniqueId, cancellationToken))
+                        {
+                            playlistConfig.LastChange = playlist.Timestamp;
+                            changed = true;
+                        }
                     }
                 }
 

@@ -51,36 +51,39 @@ public partial class ChoosePrinter : Window
                 IsSelected = p.Equals(Params.Printer)
             });
         }
+        // Without stored serial settings the defaults of a new SerialParams are shown, so a save in
+        // serial mode always has a value for every combo.
+        var serial = Params.Serial ?? new Win.Config.SerialParams();
         SerialPort.Items.Clear();
         foreach (var p in System.IO.Ports.SerialPort.GetPortNames())
         {
             SerialPort.Items.Add(new ComboBoxItem
             {
                 Content = p,
-                IsSelected = p.Equals(Params.Serial?.PortName)
+                IsSelected = p.Equals(serial.PortName)
             });
         }
         // Items match by text, so the stored value's ToString must equal an item's Content
         // exactly, e.g. 9600 or "One".
         foreach (ComboBoxItem item in BaudRate.Items)
         {
-            item.IsSelected = item.Content.Equals(Params.Serial?.BaudRate.ToString());
+            item.IsSelected = item.Content.Equals(serial.BaudRate.ToString());
         }
         foreach (ComboBoxItem item in DataBits.Items)
         {
-            item.IsSelected = item.Content.Equals(Params.Serial?.DataBits.ToString());
+            item.IsSelected = item.Content.Equals(serial.DataBits.ToString());
         }
         foreach (ComboBoxItem item in StopBits.Items)
         {
-            item.IsSelected = item.Content.Equals(Params.Serial?.StopBits.ToString());
+            item.IsSelected = item.Content.Equals(serial.StopBits.ToString());
         }
         foreach (ComboBoxItem item in ParityBit.Items)
         {
-            item.IsSelected = item.Content.Equals(Params.Serial?.Parity.ToString());
+            item.IsSelected = item.Content.Equals(serial.Parity.ToString());
         }
         foreach (ComboBoxItem item in Handshake.Items)
         {
-            item.IsSelected = item.Content.Equals(Params.Serial?.Handshake.ToString());
+            item.IsSelected = item.Content.Equals(serial.Handshake.ToString());
         }
     }
     

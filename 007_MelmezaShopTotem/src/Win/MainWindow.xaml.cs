@@ -122,6 +122,7 @@ namespace Melmeza.Shop.Totem.Win
                 {
                     _logger.LogError(e.InitializationException, "Inizializzazione WebView2 fallita");
                     MessageBox.Show(this, e.InitializationException.Message, "Errore");
+                    return;
                 }
 
                 if (Browser.CoreWebView2.Profile != null)
@@ -647,18 +648,17 @@ namespace Melmeza.Shop.Totem.Win
         /// <returns>true in caso di modifica</returns>
         public async Task<bool> Sync(bool silent)
         {
-            // A call made while another sync runs returns false right away instead of waiting, so
-            // its caller treats it as "nothing changed".
-            if (_isSyncing)
-            {
-                return false;
-            }
             if (_params.Totem == null)
             {
                 return false;
             }
-
-            _isSyncing = true;
+            // A call made while another sync runs returns false right away instead of waiting, so
+            // its caller treats it as "nothing changed". The flag is tested and set in one step, so
+            // two calls on different threads cannot both start.
+            if (Interlocked.CompareExchange(ref _isSyncing, true, false))
+            {
+                return false;
+            }
             var completed = false;
             var changed = false;
 
@@ -705,8 +705,9 @@ namespace Melmeza.Shop.Totem.Win
         public void Run()
         {
             // _loaded means the last navigation returned HTTP 200. In that case the page is
-            // reloaded; otherwise it navigates to the saved address again.
-            if (_loaded)
+            // reloaded, unless the saved address changed; otherwise it navigates to the saved
+            // address again.
+            if (_loaded && Dispatcher.Invoke(() => Browser.Source?.ToString()) == _params.Totem?.WebAppUrl)
             {
                 _logger.LogInformation("Ricaricamento pagina totem {Url}", _params.Totem?.WebAppUrl);
                 Dispatcher.Invoke(() =>

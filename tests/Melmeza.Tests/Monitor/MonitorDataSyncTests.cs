@@ -107,7 +107,7 @@ public class MonitorDataSyncTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(Pages, "storage", "b.mp4"), "vecchio");
         Serve(Asset("/storage/b.mp4", b), Asset("/storage/a.png", a));
         using var cts = new CancellationTokenSource();
-        await _sync.SyncAssets(9, cts.Token, new CancelOnBytes(cts));
+        await _sync.SyncAssets(9, cts.Token, new CancelOn(cts, " di "));
         Assert.Equal("vecchio", File.ReadAllText(Path.Combine(Pages, "storage", "b.mp4")));
         Assert.False(File.Exists(Path.Combine(Pages, "storage", "a.png")));
     }
@@ -136,14 +136,22 @@ public class MonitorDataSyncTests : IAsyncLifetime
         Assert.True(await _sync.SyncPlaylists(9, default));
         Assert.Equal(new DateTime(2026, 12, 3), _params.Playlists.Single().LastChange);
         Assert.Equal(3, _cloud.Requests.Count(r => r.Path.EndsWith("active-items")));
+
+        // Annullata durante il download delle voci: la data resta e la sincronizzazione seguente riscarica.
+        Serve(new DateTime(2026, 12, 5));
+        using var cts = new CancellationTokenSource();
+        await Record.ExceptionAsync(() => _sync.SyncPlaylists(9, cts.Token, new CancelOn(cts, "Download playlist")));
+        Assert.Equal(new DateTime(2026, 12, 3), _params.Playlists.Single().LastChange);
+        Assert.True(await _sync.SyncPlaylists(9, default));
+        Assert.Equal(new DateTime(2026, 12, 5), _params.Playlists.Single().LastChange);
     }
 
-    /// <summary>Annulla la sincronizzazione al primo avanzamento in byte di un download.</summary>
-    private sealed class CancelOnBytes(CancellationTokenSource cts) : IProgress<string>
+    /// <summary>Annulla la sincronizzazione al primo avanzamento che contiene il testo.</summary>
+    private sealed class CancelOn(CancellationTokenSource cts, string text) : IProgress<string>
     {
         public void Report(string value)
         {
-            if (value.Contains(" di "))
+            if (value.Contains(text))
                 cts.Cancel();
         }
     }

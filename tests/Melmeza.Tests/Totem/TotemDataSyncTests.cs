@@ -87,10 +87,16 @@ public class TotemDataSyncTests : IAsyncLifetime
         // Stessi file: nulla da scaricare. Poi un file alterato si riscarica e uno non più elencato si cancella.
         Assert.False(await _sync.SyncAssets(7, default));
         File.WriteAllText(Path.Combine(Pages, "storage", "logo.png"), "rovinato");
-        Serve(Asset("storage", "logo.png", logo));
+        Serve(Asset("storage", "logo.png", logo), new { container = (string?)null, blobName = "senza.png", uri = "/senza.png", hash = "" });
         Assert.True(await _sync.SyncAssets(7, default));
         Assert.Equal("logo", File.ReadAllText(Path.Combine(Pages, "storage", "logo.png")));
         Assert.False(File.Exists(Path.Combine(Pages, "storage", "video.mp4")));
+
+        // Un errore del server sul download lascia la copia precedente e non è un cambiamento.
+        File.WriteAllText(Path.Combine(Pages, "storage", "logo.png"), "locale");
+        _cloud.Bytes("GET /storage/logo.png", Encoding.UTF8.GetBytes("errore"), 500);
+        Assert.False(await _sync.SyncAssets(7, default));
+        Assert.Equal("locale", File.ReadAllText(Path.Combine(Pages, "storage", "logo.png")));
 
         _cloud.Json("GET /api/asset", """{"result":"KO","data":null}""");
         await Assert.ThrowsAnyAsync<Exception>(() => _sync.SyncAssets(7, default));
@@ -124,11 +130,30 @@ public class TotemDataSyncTests : IAsyncLifetime
         File.Delete(Path.Combine(load, $"p_{id}.json"));
         Assert.True(await _sync.SyncPlaylists(7, default));
         Assert.Contains("[2]", File.ReadAllText(Path.Combine(load, $"p_{id}.json")));
+
+        // Annullata durante il download delle voci: la data resta e la sincronizzazione seguente riscarica.
+        _cloud.Json($"GET /api/playlist/{id}/active-items", """{"result":"OK","data":[3]}""");
+        Serve(new DateTime(2026, 12, 9));
+        using var cts = new CancellationTokenSource();
+        await Record.ExceptionAsync(() => _sync.SyncPlaylists(7, cts.Token, new CancelOn(cts, "Download playlist")));
+        Assert.Equal(new DateTime(2026, 12, 5), _params.Playlists.Single().LastChange);
+        Assert.True(await _sync.SyncPlaylists(7, default));
+        Assert.Contains("[3]", File.ReadAllText(Path.Combine(load, $"p_{id}.json")));
     }
 
     /// <summary>Progress sincrono: Progress&lt;T&gt; riporterebbe più tardi, sul pool.</summary>
     private sealed class SyncProgress(List<string> reports) : IProgress<string>
     {
         public void Report(string value) => reports.Add(value);
+    }
+
+    /// <summary>Annulla la sincronizzazione al primo avanzamento che contiene il testo.</summary>
+    private sealed class CancelOn(CancellationTokenSource cts, string text) : IProgress<string>
+    {
+        public void Report(string value)
+        {
+            if (value.Contains(text))
+                cts.Cancel();
+        }
     }
 }

@@ -78,12 +78,10 @@ namespace Melmeza.Shop.Totem.Win.Services
                     {
                         if (!string.IsNullOrWhiteSpace(asset.Container) && !string.IsNullOrWhiteSpace(asset.BlobName))
                         {
-                            // The first segment of asset.Uri picks the subfolder, falling back to
-                            // "storage" when Uri has no segments. A file is kept only when its
-                            // full path matches this string exactly, with a case-sensitive
-                            // comparison.
-                            var split = asset.Uri.Split(new[] { '/', '\\' }, System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault("storage");
-                            var assetFilePath = Path.Combine(storagePath, split, asset.BlobName).Replace('/', Path.DirectorySeparatorChar);
+                            // Container and BlobName give the path the download below writes. A
+                            // file is kept only when its full path matches this string exactly,
+                            // with a case-sensitive comparison.
+                            var assetFilePath = Path.Combine(storagePath, asset.Container, asset.BlobName).Replace('/', Path.DirectorySeparatorChar);
                             if (file == assetFilePath)
                             {
                                 keep = true;
@@ -112,6 +110,13 @@ namespace Melmeza.Shop.Totem.Win.Services
                 if (cancellationToken.IsCancellationRequested)
                 {
                     break;
+                }
+                // Assets without Container or BlobName are not downloaded, as the pruning above
+                // allows.
+                if (string.IsNullOrWhiteSpace(asset.Container) || string.IsNullOrWhiteSpace(asset.BlobName))
+                {
+                    current++;
+                    continue;
                 }
                 // Forward slashes in the container become nested folders, e.g. "media/img" becomes
                 // media\img.
@@ -155,62 +160,66 @@ namespace Melmeza.Shop.Totem.Win.Services
                     {
                         progress.Report($"Download media {current}/{json.Data.Length} in corso...\n {asset.BlobName} ");
                     }
-                    // Set before the download starts, so a finished pass reports a change even
-                    // when the server answered with an error.
-                    changes = true;                               
                     using (var httpClient = new HttpClient())
                     {
                         var uri = new Uri(_restClient.Options.BaseUrl, asset.Container + "/" + asset.BlobName);
-                        // FileMode.Create truncates the old copy before the body arrives. A
-                        // cancelled or broken download therefore leaves a partial file, and the
-                        // next run's hash check fetches it again.
-                        using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        // The body goes to a ".part" file that replaces the old copy only once
+                        // complete: an error status, a cancelled or a broken download leave the
+                        // old copy in place.
+                        var partialPath = filePath + ".part";
+                        var swDownload = Stopwatch.StartNew();
+                        // ResponseHeadersRead lets the body stream to disk instead of being
+                        // buffered in memory. ContentLength is then read from the headers
+                        // only.
+                        using (var fileResponse = await httpClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                         {
-                            var swDownload = Stopwatch.StartNew();
-                            // ResponseHeadersRead lets the body stream to disk instead of being
-                            // buffered in memory. ContentLength is then read from the headers
-                            // only.
-                            using (var fileResponse = await httpClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+                            if (cancellationToken.IsCancellationRequested)
                             {
-                                if (cancellationToken.IsCancellationRequested)
+                                return false;
+                            }
+                            if (!fileResponse.IsSuccessStatusCode)
+                            {
+                                await HttpLog.LogFailureAsync(_logger, "Download media " + asset.BlobName, fileResponse, swDownload.ElapsedMilliseconds);
+                                current++;
+                                continue;
+                            }
+                            var contentLength = fileResponse.Content.Headers.ContentLength;
+                            using (var fileStream = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (var download = await fileResponse.Content.ReadAsStreamAsync())
+                            {
+                                // The chunked loop runs only when someone listens and the
+                                // total size is known, so the progress text can show "x di y".
+                                if (progress == null || !contentLength.HasValue)
                                 {
-                                    return false;
+                                    await download.CopyToAsync(fileStream);
                                 }
-                                if (!fileResponse.IsSuccessStatusCode)
+                                else
                                 {
-                                    await HttpLog.LogFailureAsync(_logger, "Download media " + asset.BlobName, fileResponse, swDownload.ElapsedMilliseconds);
-                                }
-                                var contentLength = fileResponse.Content.Headers.ContentLength;
-                                using (var download = await fileResponse.Content.ReadAsStreamAsync())
-                                {
-                                    // The chunked loop runs only when someone listens and the
-                                    // total size is known, so the progress text can show "x di y".
-                                    if (progress == null || !contentLength.HasValue)
+                                    // With 300000-byte reads, a 1,500,000-byte file gives at
+                                    // least five progress reports. Reads may return fewer
+                                    // bytes, giving more.
+                                    var buffer = new Byte[300000];
+                                    var totalBytesRead = 0L;
+                                    int bytesRead;
+                                    while ((bytesRead = await download.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                                     {
-                                        await download.CopyToAsync(fileStream);
-                                    }
-                                    else
-                                    {
-                                        // With 300000-byte reads, a 1,500,000-byte file gives at
-                                        // least five progress reports. Reads may return fewer
-                                        // bytes, giving more.
-                                        var buffer = new Byte[300000];
-                                        var totalBytesRead = 0L;
-                                        int bytesRead;
-                                        while ((bytesRead = await download.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+                                        if (cancellationToken.IsCancellationRequested)
                                         {
-                                            if (cancellationToken.IsCancellationRequested)
-                                            {
-                                                break;
-                                            }
-                                            await fileStream.WriteAsync(buffer, 0, bytesRead);
-                                            totalBytesRead += bytesRead;
-                                            progress.Report($"Download media {current}/{json.Data.Length} in corso...\n {asset.BlobName} \n {totalBytesRead} di {contentLength}");
+                                            break;
                                         }
+                                        await fileStream.WriteAsync(buffer, 0, bytesRead);
+                                        totalBytesRead += bytesRead;
+                                        progress.Report($"Download media {current}/{json.Data.Length} in corso...\n {asset.BlobName} \n {totalBytesRead} di {contentLength}");
                                     }
                                 }
                             }
                         }
+                        if (cancellationToken.IsCancellationRequested)
+                        {
+                            return false;
+                        }
+                        File.Move(partialPath, filePath, true);
+                        changes = true;
                     }
                 }
                 current++;
@@ -365,13 +374,15 @@ namespace Melmeza.Shop.Totem.Win.Services
                     {
                         Id = playlist.UniqueId,
                         Name = playlist.Name,
-                        LastChange = playlist.LastChange
+                        LastChange = playlist.Timestamp
                     };
-                    _params.Playlists.Add(playlistConfig);
-                    changed = true;
-                    // If SyncPlaylist throws, the exception leaves this method before Save runs.
-                    // The new entry then stays in the in-memory list only.
-                    await this.SyncPlaylist(playlist.UniqueId, cancellationToken);
+                    // The entry is recorded only once its items are downloaded, so a cancelled or
+                    // failed download is tried again at the next sync.
+                    if (await this.SyncPlaylist(playlist.UniqueId, cancellationToken))
+                    {
+                        _params.Playlists.Add(playlistConfig);
+                        changed = true;
+                    }
                 }
                 else 
                 {
@@ -381,9 +392,12 @@ namespace Melmeza.Shop.Totem.Win.Services
                     if ((playlistConfig.LastChange.HasValue && playlist.Timestamp.HasValue && playlistConfig.LastChange.Value < playlist.Timestamp.Value)
                         || !File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"storage\pages\load", $"p_{playlist.UniqueId}.json")))
                     {
-                        playlistConfig.LastChange = playlist.Timestamp;
-                        changed = true;
-                        await this.SyncPlaylist(playlist.UniqueId, cancellationToken);
+                        // The new date is recorded only once the items are downloaded.
+                        if (await this.SyncPlaylist(playlist.UniqueId, cancellationToken))
+                        {
+                            playlistConfig.LastChange = playlist.Timestamp;
+                            changed = true;
+                        }
                     }
                 }
             }
