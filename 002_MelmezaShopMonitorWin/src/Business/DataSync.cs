@@ -88,6 +88,15 @@ namespace Melmeza.Shop.Monitor.Win.Business
         }
 
         /// <summary>
+        /// The download location comes from the directory part of the Uri plus the last
+        /// segment of BlobName. For example, Uri "/storage/img/a.jpg" gives
+        /// pages\storage\img\a.jpg. A Uri with no directory gives "", so the file lands
+        /// directly in pages.
+        /// </summary>
+        private static string MediaPath(string destinationDirectory, AssetModel asset) =>
+            Path.Combine(destinationDirectory, Path.GetDirectoryName(asset.Uri.TrimStart('/').Replace('/', Path.DirectorySeparatorChar))!, Path.GetFileName(asset.BlobName));
+
+        /// <summary>
         /// Esegue la richiesta verso il Cloud e ne traccia url, esito e durata.
         /// </summary>
         private async Task<RestResponse> GetLoggedAsync(RestRequest request, System.Threading.CancellationToken cancellationToken)
@@ -183,13 +192,9 @@ namespace Melmeza.Shop.Monitor.Win.Business
                         if (!string.IsNullOrWhiteSpace(asset.Container) && !string.IsNullOrWhiteSpace(asset.BlobName))
                         {
                             // The local path for the comparison is the one the download below
-                            // writes: the directory part of the Uri plus the last segment of
-                            // BlobName. For example, Uri "/storage/img/a.jpg" with BlobName "a.jpg"
-                            // gives pages\storage\img\a.jpg. The match is an exact, case-sensitive
-                            // string comparison.
-                            var localDirectory = Path.GetDirectoryName(asset.Uri.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
-
-                            var localPreview = Path.Combine(destinationDirectory, localDirectory, Path.GetFileName(asset.BlobName));
+                            // writes (MediaPath). The match is an exact, case-sensitive string
+                            // comparison.
+                            var localPreview = MediaPath(destinationDirectory, asset);
                             if (file == localPreview)
                             {
                                 isPresent = true;
@@ -232,13 +237,8 @@ namespace Melmeza.Shop.Monitor.Win.Business
 
                 if (!string.IsNullOrWhiteSpace(asset.Container) && !string.IsNullOrWhiteSpace(asset.BlobName))
                 {
-                    // The download location comes from the directory part of the Uri plus the last
-                    // segment of BlobName. For example, Uri "/storage/img/a.jpg" gives
-                    // pages\storage\img\a.jpg. A Uri with no directory gives "", so the file lands
-                    // directly in pages.
-                    var localDirectory = Path.GetDirectoryName(asset.Uri.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
-                    var localPath = Path.Combine(destinationDirectory, localDirectory);
-                    var destinationPath = Path.Combine(localPath, Path.GetFileName(asset.BlobName));
+                    var destinationPath = MediaPath(destinationDirectory, asset);
+                    var localPath = Path.GetDirectoryName(destinationPath)!;
 
                     // An asset resolving outside pages is skipped but still counted in the
                     // progress.

@@ -109,6 +109,13 @@ public partial class MainWindow : Window
 
 
 
+        if (string.IsNullOrWhiteSpace(_paramsConfig.ShopCode))
+        {
+            _paramsConfig.ShopCode = ShortId.Generate(new GenerationOptions(useNumbers: true, useSpecialCharacters: false, length: 8));
+            // Il codice generato resta lo stesso ai riavvii (code.dat si scrive qui sotto).
+            _paramsConfig.Save();
+        }
+
         if (!string.IsNullOrWhiteSpace(_paramsConfig.ShopCode))
         {
             //In caso serve salvare il codice fornito in fase di inizializzazione
@@ -120,14 +127,6 @@ public partial class MainWindow : Window
             }
         }
 
-
-        if (string.IsNullOrWhiteSpace(_paramsConfig.ShopCode))
-        {
-            _paramsConfig.ShopCode = ShortId.Generate(new GenerationOptions(useNumbers: true, useSpecialCharacters: false, length: 8));
-            // Il codice generato resta lo stesso ai riavvii.
-            _paramsConfig.Save();
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage/config", "code.dat"), _paramsConfig.ShopCode);
-        }
 
         ServerCodeText.Text = _paramsConfig.ShopCode;
         if (!string.IsNullOrWhiteSpace(_paramsConfig.ShopName))

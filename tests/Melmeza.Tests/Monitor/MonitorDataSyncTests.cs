@@ -145,14 +145,4 @@ public class MonitorDataSyncTests : IAsyncLifetime
         Assert.True(await _sync.SyncPlaylists(9, default));
         Assert.Equal(new DateTime(2026, 12, 5), _params.Playlists.Single().LastChange);
     }
-
-    /// <summary>Annulla la sincronizzazione al primo avanzamento che contiene il testo.</summary>
-    private sealed class CancelOn(CancellationTokenSource cts, string text) : IProgress<string>
-    {
-        public void Report(string value)
-        {
-            if (value.Contains(text))
-                cts.Cancel();
-        }
-    }
 }

@@ -146,14 +146,4 @@ public class TotemDataSyncTests : IAsyncLifetime
     {
         public void Report(string value) => reports.Add(value);
     }
-
-    /// <summary>Annulla la sincronizzazione al primo avanzamento che contiene il testo.</summary>
-    private sealed class CancelOn(CancellationTokenSource cts, string text) : IProgress<string>
-    {
-        public void Report(string value)
-        {
-            if (value.Contains(text))
-                cts.Cancel();
-        }
-    }
 }
