@@ -22,7 +22,7 @@ public sealed class WatchDogClient
     }
 
     /// <summary>Istanza che parla con il WatchDog stesso.</summary>
-    public static WatchDogClient ForWatchDog() => new("Melmeza.WatchDog", isPipeName: true);
+    public static WatchDogClient ForWatchDog() => new(PipeProtocol.WatchDogPipeName, isPipeName: true);
 
     public async Task<WatchDogResponse> SendAsync(WatchDogRequest request, TimeSpan timeout, CancellationToken ct = default)
     {
