@@ -194,8 +194,8 @@ namespace Melmeza.Shop.Monitor.Win.Business
                             // The local path for the comparison is the one the download below
                             // writes (MediaPath). The match is an exact, case-sensitive string
                             // comparison.
-                            var localPreview = MediaPath(destinationDirectory, asset);
-                            if (file == localPreview)
+                            var assetPath = MediaPath(destinationDirectory, asset);
+                            if (file == assetPath)
                             {
                                 isPresent = true;
                                 break;
@@ -256,18 +256,18 @@ namespace Melmeza.Shop.Monitor.Win.Business
                     // An existing file is downloaded again only when its Base64 MD5 differs from
                     // asset.Hash, compared ordinally. A null Hash never matches, so that file is
                     // downloaded on every sync.
-                    var isToUdpdate = !File.Exists(destinationPath);
-                    if (!isToUdpdate)
+                    var isToUpdate = !File.Exists(destinationPath);
+                    if (!isToUpdate)
                     {
                         // These using declarations end with the if block, so the file is closed
                         // before FileMode.Create reopens it below.
                         using var md5 = System.Security.Cryptography.MD5.Create();
                         using var stream = File.OpenRead(destinationPath);
                         var hash = System.Convert.ToBase64String(md5.ComputeHash(stream));
-                        isToUdpdate = !hash.Equals(asset.Hash);
+                        isToUpdate = !hash.Equals(asset.Hash);
                     }
 
-                    if (isToUdpdate)
+                    if (isToUpdate)
                     {
                         if (cancellationToken.IsCancellationRequested)
                             return false;
@@ -442,9 +442,9 @@ namespace Melmeza.Shop.Monitor.Win.Business
                     changed = true;
                 }
 
-                var localStoragePart = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
-                if (!Directory.Exists(localStoragePart))
-                    Directory.CreateDirectory(localStoragePart);
+                var loadPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
+                if (!Directory.Exists(loadPath))
+                    Directory.CreateDirectory(loadPath);
 
                 // The page files are rewritten on every call that returns a template, whether or
                 // not the timestamp changed.
@@ -454,7 +454,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
                     //inserisco la variabile per poter chiarmare le risorse remote
                     template = template + "<script type=\"text/javascript\">\r\n var cloudUrl = '" + _cloudOptions.Url + "'; \r\n</script>";
 
-                    File.WriteAllText(Path.Combine(localStoragePart, "template.htm"), template);
+                    File.WriteAllText(Path.Combine(loadPath, "template.htm"), template);
 
                     var containerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages");
                     var indexPageTemplate = File.ReadAllText(Path.Combine(containerPath, "index.tpl.htm"));
@@ -491,7 +491,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
         /// <summary>
         /// Returns true when any playlist was added or downloaded again.
         /// </summary>
-        public async Task<bool> SyncPlaylists(int shoId, System.Threading.CancellationToken cancellationToken, IProgress<string>? progress = null)
+        public async Task<bool> SyncPlaylists(int shopId, System.Threading.CancellationToken cancellationToken, IProgress<string>? progress = null)
         {
             var changed = false;
             if (progress != null)
@@ -499,7 +499,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
                 progress.Report("Sincronizzazione playlists in corso...");
             }
 
-            var request = new RestRequest($"api/playlist?shop={shoId}", Method.Get);
+            var request = new RestRequest($"api/playlist?shop={shopId}", Method.Get);
             request.Timeout = TimeSpan.FromSeconds(10);
             var response = await GetLoggedAsync(request, cancellationToken);
 
@@ -527,11 +527,11 @@ namespace Melmeza.Shop.Monitor.Win.Business
                 // parameters, and their files are left in place.
                 var playlistConfig = _params.Playlists.FirstOrDefault(p => p.Id == playlist.UniqueId);
 
-                var localStoragePart = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
-                if (!Directory.Exists(localStoragePart))
-                    Directory.CreateDirectory(localStoragePart);
+                var loadPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
+                if (!Directory.Exists(loadPath))
+                    Directory.CreateDirectory(loadPath);
 
-                var destinationPath = Path.Combine(localStoragePart, $"p_{playlist.UniqueId}.json");
+                var destinationPath = Path.Combine(loadPath, $"p_{playlist.UniqueId}.json");
 
                 if (playlistConfig == null)
                 {
@@ -579,7 +579,7 @@ namespace Melmeza.Shop.Monitor.Win.Business
                 _params.Save();
             }
 
-            _logger.LogInformation("SyncPlaylists: {Count} playlist sul Cloud per lo shop {ShopId} - Changed={Changed}", json.Data.Length, shoId, changed);
+            _logger.LogInformation("SyncPlaylists: {Count} playlist sul Cloud per lo shop {ShopId} - Changed={Changed}", json.Data.Length, shopId, changed);
 
             return changed;
         }
@@ -596,11 +596,11 @@ namespace Melmeza.Shop.Monitor.Win.Business
             if (response.StatusCode != HttpStatusCode.OK || string.IsNullOrWhiteSpace(response.Content))
                 throw new Exception("Errore imprevisto");
 
-            var localStoragePart = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
-            if (!Directory.Exists(localStoragePart))
-                Directory.CreateDirectory(localStoragePart);
+            var loadPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage\\pages\\load");
+            if (!Directory.Exists(loadPath))
+                Directory.CreateDirectory(loadPath);
 
-            var destinationPath = Path.Combine(localStoragePart, $"p_{playlistId}.json");
+            var destinationPath = Path.Combine(loadPath, $"p_{playlistId}.json");
 
             // The raw body is stored unparsed and overwrites the previous file.
             File.WriteAllText(destinationPath, response.Content);
