@@ -49,7 +49,7 @@ namespace Melmeza.Shop.Sportello
         private Timer _waitDataTimer;
         private DispatcherTimer? _foregroundCheckTimer;
         private ServicesWindow _serviceWindow;
-        private WindowFinder _windowManager;
+        private WindowFinder _windowFinder;
         private bool _maxiShown;
         private System.Windows.Controls.Viewbox? _autoFitBox;
 
@@ -89,9 +89,9 @@ namespace Melmeza.Shop.Sportello
             TrayIcon.Visibility = Visibility.Visible;
 
             _serviceWindow = new ServicesWindow();
-            _windowManager = new WindowFinder(_logger);
-            _windowManager.TargetFound += FocusManager_TargetFound;
-            _windowManager.TargetClosed += FocusManager_TargetClosed;
+            _windowFinder = new WindowFinder(_logger);
+            _windowFinder.TargetFound += WindowFinder_TargetFound;
+            _windowFinder.TargetClosed += WindowFinder_TargetClosed;
 
             MainBadge.BadgeFontSize = _config.Window.BadgeFontSize;
             // The padding and the text margin scale with the badge font, and the casts truncate. A
@@ -274,7 +274,7 @@ namespace Melmeza.Shop.Sportello
 
             if (!string.IsNullOrWhiteSpace(_config.Parent.WindowTitle))
             {
-                _windowManager.StartSearch(_config.Parent.WindowTitle);
+                _windowFinder.StartSearch(_config.Parent.WindowTitle);
             }
 
             _logger.LogInformation("Avvio applicazione");
@@ -288,7 +288,7 @@ namespace Melmeza.Shop.Sportello
             // undisposed.
             SignalPlannedShutdown("chiusura finestra");
             StopForegroundCheck();
-            _windowManager.Dispose();
+            _windowFinder.Dispose();
             _viewModel.Dispose();
             _speech.Dispose();
             _watchDog.Dispose();
@@ -361,9 +361,9 @@ namespace Melmeza.Shop.Sportello
                 if (isVisible && isAlwaysOnTop)
                     return;
                 if (!isVisible)
-                    NativeMethods.ShowWindow(handle, 8);
+                    NativeMethods.ShowWindow(handle, NativeMethods.SW_SHOWNA);
                 NativeMethods.SetWindowPos(handle, NativeMethods.HWND_TOPMOST, 0, 0, 0, 0,
-                    NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE | 0x0040);
+                    NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_SHOWWINDOW);
             };
             _foregroundCheckTimer.Start();
         }
@@ -649,12 +649,12 @@ namespace Melmeza.Shop.Sportello
                     _config.Parent.WindowTitle = item.Header.ToString() ?? string.Empty;
                     _config.Save();
 
-                    _windowManager.StartSearch(_config.Parent.WindowTitle);
+                    _windowFinder.StartSearch(_config.Parent.WindowTitle);
                 }
 
                 // The old target is dropped so it is not used until the search finds the new one.
                 ParentWindow = null;
-                _windowManager.StartSearch(_config.Parent.WindowTitle);
+                _windowFinder.StartSearch(_config.Parent.WindowTitle);
             }
             catch (Exception ex)
             {
@@ -675,7 +675,7 @@ namespace Melmeza.Shop.Sportello
             _config.Save();
             ParentWindow = null;
 
-            _windowManager.StartSearch(_config.Parent.WindowTitle);
+            _windowFinder.StartSearch(_config.Parent.WindowTitle);
         }
 
         private void ChangeCode_Click(object sender, RoutedEventArgs e)
@@ -840,13 +840,13 @@ namespace Melmeza.Shop.Sportello
         #endregion
 
         #region Gestione Focus
-        private void FocusManager_TargetClosed(object sender, EventArgs e)
+        private void WindowFinder_TargetClosed(object sender, EventArgs e)
         {
             ParentWindow = null;
-            _windowManager.StartSearch(_config.Parent.WindowTitle);
+            _windowFinder.StartSearch(_config.Parent.WindowTitle);
         }
 
-        private void FocusManager_TargetFound(object sender, WindowInfoEventArgs e)
+        private void WindowFinder_TargetFound(object sender, WindowInfoEventArgs e)
         {
             ParentWindow = e.Info;
         }
@@ -889,13 +889,13 @@ namespace Melmeza.Shop.Sportello
                             var fileDownload = Path.Combine(dirdownload, "sportello.zip");
                             if (updateChecker.Download(fileDownload))
                             {
-                                var message = true;
+                                var confirmed = true;
                                 // The prompt goes through the dispatcher because this runs on a
                                 // timer thread. Silent releases skip it.
                                 if (!response.Silently)
-                                    message = Dispatcher.Invoke(() => MessageBox.Show(this, "E' stata rilasciata una versione aggiornata dell'ePad. Vuoi effettuare aggiornamento ora?", "Conferma Operazione", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes)) == MessageBoxResult.Yes;
+                                    confirmed = Dispatcher.Invoke(() => MessageBox.Show(this, "E' stata rilasciata una versione aggiornata dell'ePad. Vuoi effettuare aggiornamento ora?", "Conferma Operazione", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes)) == MessageBoxResult.Yes;
 
-                                if (message)
+                                if (confirmed)
                                 {
                                     _watchDog.SetIntentAsync(Intent.Updating, "aggiornamento").Wait();
                                     updateChecker.Apply(_config.Code, fileDownload, 5000);

@@ -54,8 +54,7 @@ namespace Melmeza.Shop.Sportello.Config
         /// </summary>
         public void Save()
         {
-            string strRaw = JsonConvert.SerializeObject(this, Formatting.Indented);
-            File.WriteAllText(_jsonPath, strRaw);
+            File.WriteAllText(_jsonPath, JsonConvert.SerializeObject(this, Formatting.Indented));
         }
     }
 }

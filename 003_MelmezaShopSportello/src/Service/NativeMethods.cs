@@ -33,10 +33,7 @@ static class NativeMethods
     public const UInt32 SWP_NOMOVE = 0x0002;
     public const UInt32 SWP_NOSIZE = 0x0001;
     internal const UInt32 SWP_NOACTIVATE = 0x0010;
-    /// <summary>
-    /// 64 is 0x0040.
-    /// </summary>
-    internal const UInt32 SWP_SHOWWINDOW = 64;
+    internal const UInt32 SWP_SHOWWINDOW = 0x0040;
     internal const UInt32 SWP_FRAMECHANGED = 0x0020;
 
     internal const int SW_HIDE = 0;

@@ -31,16 +31,16 @@ public sealed class SpeechEngine : IDisposable
         {
             synthesizer = new SpeechSynthesizer();
             // Holds all enabled voices. The culture filter is applied next.
-            var italian = synthesizer.GetInstalledVoices()
+            var enabledVoices = synthesizer.GetInstalledVoices()
                 .Where(v => v.Enabled)
                 .ToList();
             // The first enabled voice whose culture name matches "it-IT", ignoring case, is used.
-            var voice = italian.FirstOrDefault(v => v.VoiceInfo.Culture.Name.Equals(Italian.Name, StringComparison.OrdinalIgnoreCase));
+            var voice = enabledVoices.FirstOrDefault(v => v.VoiceInfo.Culture.Name.Equals(Italian.Name, StringComparison.OrdinalIgnoreCase));
             if (voice is null)
             {
-                var available = italian.Count == 0
+                var available = enabledVoices.Count == 0
                     ? "nessuna"
-                    : string.Join(", ", italian.Select(v => $"{v.VoiceInfo.Name} ({v.VoiceInfo.Culture.Name})"));
+                    : string.Join(", ", enabledVoices.Select(v => $"{v.VoiceInfo.Name} ({v.VoiceInfo.Culture.Name})"));
                 _logger.LogWarning("Sintesi vocale: nessuna voce it-IT installata, la voce è disattivata. Voci disponibili: {Voices}", available);
                 // _synthesizer stays null, so Speak does nothing.
                 synthesizer.Dispose();

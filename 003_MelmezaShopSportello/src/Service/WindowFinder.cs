@@ -86,7 +86,7 @@ public class WindowFinder : IDisposable
                     NativeMethods.EVENT_OBJECT_CREATE, NativeMethods.EVENT_OBJECT_DESTROY,
                     IntPtr.Zero, _searchDelegate!,
                     0, 0,
-                    0x0002u /* WINEVENT_SKIPOWNPROCESS */);
+                    NativeMethods.WINEVENT_SKIPOWNPROCESS);
         }
     }
 

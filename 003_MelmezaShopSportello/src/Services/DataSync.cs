@@ -63,8 +63,8 @@ namespace Melmeza.Shop.Sportello.Services
 
       request.Timeout = TimeSpan.FromSeconds(timeout);
       request.AddHeader("x-api-version", "3.0");
-      var vvv = new Version(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion ?? "1.0.0.0");
-      request.AddHeader("sw-version", vvv.ToString());
+      var fileVersion = new Version(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion ?? "1.0.0.0");
+      request.AddHeader("sw-version", fileVersion.ToString());
       request.AddHeader("sw-platform", "windows");
 
       // These two headers go out together, and only when the file gives a non-blank id.
