@@ -42,8 +42,8 @@ public class DevicesContext
     }
     public DeskProxy? Desk(Guid id)
     {
-        var Desk = Desks.Values.Where(t => t.UniqueId == id && t.Proxy != null).FirstOrDefault();
-        return Desk?.Proxy;
+        var desk = Desks.Values.Where(t => t.UniqueId == id && t.Proxy != null).FirstOrDefault();
+        return desk?.Proxy;
     }
     /// <summary>
     /// Copied to a list so callers iterate a fixed snapshot while devices connect or drop.

@@ -77,8 +77,8 @@ namespace Melmeza.Business.Services.Impl
             {
                 try
                 {
-                    var d = uow.Services.FindOne(s => s.UniqueId == idService);
-                    if (d is null)
+                    var service = uow.Services.FindOne(s => s.UniqueId == idService);
+                    if (service is null)
                         return null;
 
                     // Numbering continues from the service's most recently released ticket in the
@@ -92,13 +92,13 @@ namespace Melmeza.Business.Services.Impl
                         ShiftId = idShift,
                         TotemId = idTotem,
                         UniqueId = Guid.NewGuid(),
-                        Priority = d.Priority,
+                        Priority = service.Priority,
                         Timestamp = DateTime.Now,
                         Sync = false
                     };
                     // Numbers restart at 1 after TicketMax. With TicketMax 99, 98 is followed by
                     // 99 and then 1. The first ticket of a shift is 1.
-                    if (t != null && t.Number < d.TicketMax)
+                    if (t != null && t.Number < service.TicketMax)
                     {
                         c.Number = t.Number + 1;
                     }
@@ -108,7 +108,7 @@ namespace Melmeza.Business.Services.Impl
                     }
                     // The number is padded to at least two digits: service code "A" with number 7
                     // gives "A07", and with 123 gives "A123".
-                    c.Code = d.Code + c.Number.ToString().PadLeft(2, '0');
+                    c.Code = service.Code + c.Number.ToString().PadLeft(2, '0');
                     uow.Tickets.Insert(c);
                     uow.SaveChanges();
                     return c.UniqueId;

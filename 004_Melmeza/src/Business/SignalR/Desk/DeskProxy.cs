@@ -62,7 +62,7 @@ namespace Melmeza.Business.SignalR.Desk
                 return;
             // DeskName stays null when the ticket has no desk or its desk is not found.
             var d = t.DeskId.HasValue ? dbContext.Desks.FindOne(s => s.UniqueId == t.DeskId) : null;
-            var h = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
+            var service = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
             // ServiceId comes from the ticket here, while the other events use the service's own
             // id. Both hold the same value because the service is looked up by that id.
             var tm = new TicketModel()
@@ -74,8 +74,8 @@ namespace Melmeza.Business.SignalR.Desk
                 DeskName = d?.Name,
                 CallDate = t.CallDate,
                 ServiceId = t.ServiceId,
-                ServiceCode = h.Code ?? string.Empty,
-                ServiceName = h.Name
+                ServiceCode = service.Code ?? string.Empty,
+                ServiceName = service.Name
             };
             if (Proxy == null)
                 return;
@@ -92,7 +92,7 @@ namespace Melmeza.Business.SignalR.Desk
             if (t is null)
                 return;
             var d = t.DeskId.HasValue ? dbContext.Desks.FindOne(s => s.UniqueId == t.DeskId) : null;
-            var h = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
+            var service = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
             var tm = new TicketModel()
             {
                 Id = t.UniqueId,
@@ -101,9 +101,9 @@ namespace Melmeza.Business.SignalR.Desk
                 ReleaseDate = t.ReleaseDate,
                 DeskName = d?.Name,
                 CallDate = t.CallDate,
-                ServiceId = h.UniqueId,
-                ServiceCode = h.Code ?? string.Empty,
-                ServiceName = h.Name
+                ServiceId = service.UniqueId,
+                ServiceCode = service.Code ?? string.Empty,
+                ServiceName = service.Name
             };
             if (Proxy == null)
                 return;
@@ -119,7 +119,7 @@ namespace Melmeza.Business.SignalR.Desk
             if (t is null)
                 return;
             var d = t.DeskId.HasValue ? dbContext.Desks.FindOne(s => s.UniqueId == t.DeskId) : null;
-            var h = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
+            var service = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
             // Only this event carries Desk, the desk number as text. TicketRecall sends DeskId
             // without it.
             var tm = new TicketModel()
@@ -132,9 +132,9 @@ namespace Melmeza.Business.SignalR.Desk
                 DeskName = d?.Name,
                 Desk = d?.Number?.ToString(),
                 CallDate = t.CallDate,
-                ServiceId = h.UniqueId,
-                ServiceCode = h.Code ?? string.Empty,
-                ServiceName = h.Name
+                ServiceId = service.UniqueId,
+                ServiceCode = service.Code ?? string.Empty,
+                ServiceName = service.Name
             };
 
             Task.Run(() => Proxy.SendAsync("TicketCall", tm, cancellationToken)).Wait();
@@ -148,7 +148,7 @@ namespace Melmeza.Business.SignalR.Desk
             if (t is null)
                 return;
             var d = t.DeskId.HasValue ? dbContext.Desks.FindOne(s => s.UniqueId == t.DeskId) : null;
-            var h = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
+            var service = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
             var tm = new TicketModel()
             {
                 Id = t.UniqueId,
@@ -158,9 +158,9 @@ namespace Melmeza.Business.SignalR.Desk
                 DeskId = t.DeskId,
                 DeskName = d?.Name,
                 CallDate = t.CallDate,
-                ServiceId = h.UniqueId,
-                ServiceCode = h.Code ?? string.Empty,
-                ServiceName = h.Name
+                ServiceId = service.UniqueId,
+                ServiceCode = service.Code ?? string.Empty,
+                ServiceName = service.Name
             };
             Task.Run(() => Proxy.SendAsync("TicketRecall", tm, cancellationToken)).Wait();
         }
@@ -173,7 +173,7 @@ namespace Melmeza.Business.SignalR.Desk
             if (t is null)
                 return;
             var d = t.DeskId.HasValue ? dbContext.Desks.FindOne(s => s.UniqueId == t.DeskId) : null;
-            var h = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
+            var service = dbContext.Services.FindOne(s => s.UniqueId == t.ServiceId);
             // The cancel payload carries no DeskId.
             var tm = new TicketModel()
             {
@@ -183,9 +183,9 @@ namespace Melmeza.Business.SignalR.Desk
                 ReleaseDate = t.ReleaseDate,
                 DeskName = d?.Name,
                 CallDate = t.CallDate,
-                ServiceId = h.UniqueId,
-                ServiceCode = h.Code ?? string.Empty,
-                ServiceName = h.Name
+                ServiceId = service.UniqueId,
+                ServiceCode = service.Code ?? string.Empty,
+                ServiceName = service.Name
             };
             Task.Run(() => Proxy.SendAsync("TicketCancel", tm, cancellationToken)).Wait();
         }
@@ -225,8 +225,8 @@ namespace Melmeza.Business.SignalR.Desk
                 {
                     var s = dbContext.Services.FindOne(d => d.UniqueId == serviceId);
                     // The oldest uncalled ticket of the service sets the waiting time.
-                    var fs = q.Where(t => t.CallDate == null && t.ServiceId == serviceId).OrderBy(t => t.ReleaseDate).FirstOrDefault();
-                    var p = q.Where(t => t.ServiceId == serviceId && t.CallDate == null).Count();
+                    var oldest = q.Where(t => t.CallDate == null && t.ServiceId == serviceId).OrderBy(t => t.ReleaseDate).FirstOrDefault();
+                    var queueLength = q.Where(t => t.ServiceId == serviceId && t.CallDate == null).Count();
                     // WaitingTime is whole minutes since that ticket was released, truncated: a
                     // ticket released 12.8 minutes ago gives 12. Queue counts every uncalled
                     // ticket, including cancelled calls, because Cancel clears CallDate.
@@ -235,8 +235,8 @@ namespace Melmeza.Business.SignalR.Desk
                         Id = s.UniqueId,
                         Codice = s.Code,
                         Nome = s.Name,
-                        WaitingTime = fs is null ? 0 : (int)(DateTime.Now - fs.ReleaseDate).TotalMinutes,
-                        Queue = p,
+                        WaitingTime = oldest is null ? 0 : (int)(DateTime.Now - oldest.ReleaseDate).TotalMinutes,
+                        Queue = queueLength,
                     });
                 }
 

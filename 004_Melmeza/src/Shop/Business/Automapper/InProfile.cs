@@ -2,7 +2,7 @@ using AutoMapper;
 using LiteDB;
 using Melmeza.Cloud.Domain.Shared.WebApi;
 using Melmeza.Shop.Data.Entities;
-using CTot = Melmeza.Cloud.Data.Entities.Totem;
+using CloudTotem = Melmeza.Cloud.Data.Entities.Totem;
 
 
 namespace Melmeza.Shop.Business.Automapper
@@ -34,7 +34,7 @@ namespace Melmeza.Shop.Business.Automapper
 				.ForMember(m => m.ShopId, opt => opt.Ignore())
 				.ForMember(m => m.ParentId, opt => opt.Ignore());
 
-			CreateMap<TotemModel, CTot>()
+			CreateMap<TotemModel, CloudTotem>()
 				.ForMember(m => m.Id, opt => opt.Ignore())
 				.ForMember(m => m.ShopId, opt => opt.Ignore());
 		}

@@ -3,7 +3,7 @@ using Desk = Melmeza.Shop.Data.Entities.Desk;
 using Monitor = Melmeza.Shop.Data.Entities.Monitor;
 using Melmeza.Cloud.Data.Entities;
 using Service = Melmeza.Shop.Data.Entities.Service;
-using ST = Melmeza.Shop.Data.Entities.Shop;
+using ShopEntity = Melmeza.Shop.Data.Entities.Shop;
 using Shift = Melmeza.Shop.Data.Entities.Shift;
 using Ticket = Melmeza.Shop.Data.Entities.Ticket;
 
@@ -30,7 +30,7 @@ namespace Melmeza.Shop.Business.Data
         /// </summary>
         public ILiteCollection<Totem> Totems { get; }
 
-        public ILiteCollection<ST> Shops { get; }
+        public ILiteCollection<ShopEntity> Shops { get; }
 
         /// <summary>
         /// Callers invoke this once their batch of writes is finished.

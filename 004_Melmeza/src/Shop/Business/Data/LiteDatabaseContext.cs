@@ -3,7 +3,7 @@ using Desk = Melmeza.Shop.Data.Entities.Desk;
 using Monitor = Melmeza.Shop.Data.Entities.Monitor;
 using Totem = Melmeza.Cloud.Data.Entities.Totem;
 using Service = Melmeza.Shop.Data.Entities.Service;
-using ST = Melmeza.Shop.Data.Entities.Shop;
+using ShopEntity = Melmeza.Shop.Data.Entities.Shop;
 using Shift = Melmeza.Shop.Data.Entities.Shift;
 using Ticket = Melmeza.Shop.Data.Entities.Ticket;
 
@@ -35,7 +35,7 @@ namespace Melmeza.Shop.Business.Data
 
 		public ILiteCollection<Totem> Totems => _db.GetCollection<Totem>();
 
-		public ILiteCollection<ST> Shops => _db.GetCollection<ST>();
+		public ILiteCollection<ShopEntity> Shops => _db.GetCollection<ShopEntity>();
 
 		/// <summary>
 		/// Checkpoint moves LiteDB's log into the data file.

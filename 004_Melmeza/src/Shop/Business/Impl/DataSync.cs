@@ -379,24 +379,24 @@ public class DataSync : IDataSync
     public Guid? UpdateTotem(TotemModel totem_c)
     {
         Guid? result = null;
-        Cloud.Data.Entities.Totem? desk = _dbContext.Totems.FindOne(s => s.UniqueId == totem_c.UniqueId);
-        if (desk == null)
+        Cloud.Data.Entities.Totem? totem = _dbContext.Totems.FindOne(s => s.UniqueId == totem_c.UniqueId);
+        if (totem == null)
         {
-            desk = new Cloud.Data.Entities.Totem();
-            _mapper.Map<TotemModel, Cloud.Data.Entities.Totem>(totem_c, desk);
-            desk.ShopId = totem_c.ShopUniqueId;
-            desk.Timestamp = DateTime.Now;
-            _dbContext.Totems.Insert(desk);
-            result = desk.UniqueId;
+            totem = new Cloud.Data.Entities.Totem();
+            _mapper.Map<TotemModel, Cloud.Data.Entities.Totem>(totem_c, totem);
+            totem.ShopId = totem_c.ShopUniqueId;
+            totem.Timestamp = DateTime.Now;
+            _dbContext.Totems.Insert(totem);
+            result = totem.UniqueId;
         }
         else
         {
-            if (desk.Timestamp < totem_c.Timestamp)
+            if (totem.Timestamp < totem_c.Timestamp)
             {
-                _mapper.Map<TotemModel, Cloud.Data.Entities.Totem>(totem_c, desk);
-                desk.Timestamp = DateTime.Now;
-                _dbContext.Totems.Update(desk);
-                result = desk.UniqueId;
+                _mapper.Map<TotemModel, Cloud.Data.Entities.Totem>(totem_c, totem);
+                totem.Timestamp = DateTime.Now;
+                _dbContext.Totems.Update(totem);
+                result = totem.UniqueId;
             }
         }
 
