@@ -27,7 +27,7 @@ internal class Program
     private static async Task<int> Main(string[] args)
     {
         baseDir = AppDomain.CurrentDomain.BaseDirectory;
-        exeName = Path.GetFileName(Environment.ProcessPath) ?? "Melmeza.Shop.WatchDog.exe";
+        exeName = Path.GetFileName(Environment.ProcessPath) ?? WatchDogLayout.ExeName;
         if (!OperatingSystem.IsWindows())
             return 1;
 
@@ -63,7 +63,7 @@ internal class Program
 
         // The Global\ prefix makes the name machine-wide, so a WatchDog started in another user
         // session also counts as already running; the second instance exits with 0.
-        using var singleInstance = new SingleInstance("Global\\Melmeza.WatchDog");
+        using var singleInstance = new SingleInstance(SingleInstance.MachineWideName);
         if (!singleInstance.TryAcquire())
         {
             logger.Log("Un altro WatchDog è già attivo su questo PC: esco.");
@@ -83,7 +83,7 @@ internal class Program
                 Melmeza.Shop.WatchDog.Client.Contracts.PipeProtocol.PipeNameFor(appId),
                 request => host.Handle(appId, request),
                 logger))
-            .Concat([new ControlPipeServer("Melmeza.WatchDog", host.HandleWatchDog, logger)])
+            .Concat([new ControlPipeServer(Melmeza.Shop.WatchDog.Client.Contracts.PipeProtocol.WatchDogPipeName, host.HandleWatchDog, logger)])
             .ToList();
 
         using var cts = new CancellationTokenSource();
@@ -103,7 +103,7 @@ internal class Program
 
         var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(baseDir, exeName)).FileVersion;
         TrayIcon? tray = config.Tray.Enabled
-            ? TrayIcon.Start("Melmeza WatchDog " + version,
+            ? TrayIcon.Start(TrayIcon.Caption + " " + version,
                 () => ReadTray(configPath, config.Tray),
                 Path.Combine(baseDir, "logs"),
                 stopApps => host.ExitAsync(stopApps, "menu dell'icona, utente " + Environment.UserName),
@@ -350,14 +350,14 @@ internal class Program
             && Directory.Exists(Path.Combine(here.Parent.FullName, "apps")))
             return here.Parent.FullName;
 
-        return @"C:\Melmeza";
+        return InstallerOptions.DefaultRoot;
     }
 
     internal static int Elevate(string[] args)
     {
         // Arguments containing a space are quoted so each reaches the elevated copy as one
         // argument; --elevated marks that copy.
-        string arguments = string.Join(" ", args.Append("--elevated")
+        string arguments = string.Join(" ", args.Append(InstallCommandLine.ElevatedFlag)
             .Select(a => a.Contains(' ') ? "\"" + a + "\"" : a));
 
         var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, arguments)

@@ -144,7 +144,7 @@ public sealed class InstallerOptions
 
     public required string WatchDogSourceDir { get; init; }
 
-    public string WatchDogExeName { get; init; } = "Melmeza.Shop.WatchDog.exe";
+    public string WatchDogExeName { get; init; } = Config.WatchDogLayout.ExeName;
 }
 
 /// <summary>

@@ -304,7 +304,7 @@ public sealed class Installer
 
     private async Task<Catalog?> FetchCatalogAsync(WatchDogConfig config, InstallOutcome outcome, CancellationToken ct)
     {
-        var url = config.ResolveUrl("/install/catalog.json");
+        var url = config.ResolveUrl(Catalog.RelativeUrl);
         // The catalog URL is checked before any request is made.
         if (!PackageIntegrity.IsAllowedUrl(url))
         {

@@ -28,7 +28,7 @@ public sealed class PipeWatchDogControl : IWatchDogControl
         {
             // TryOpenExisting only opens the mutex, it does not acquire it, so disposing the
             // handle at once leaves the watchdog's ownership untouched.
-            if (!Mutex.TryOpenExisting("Global\\Melmeza.WatchDog", out var mutex))
+            if (!Mutex.TryOpenExisting(Supervision.SingleInstance.MachineWideName, out var mutex))
                 return false;
             mutex.Dispose();
             return true;
