@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         _uploadDataTimer.Tick += UploadTimer_Elapsed;
 
         _checkUpdateTimer = new DispatcherTimer(DispatcherPriority.Normal);
-        _checkUpdateTimer.Interval = (_cloudConfig.UpdateCheckInterval);
+        _checkUpdateTimer.Interval = _cloudConfig.UpdateCheckInterval;
         _checkUpdateTimer.Tick += CheckUpdateTimer_Elapsed;
     }
 
@@ -368,8 +368,7 @@ public partial class MainWindow : Window
         app.MapControllers();
         app.MapGet("/api/speak", ([FromQuery] string text, [FromServices] IDatabaseContext dataContext, [FromServices] INotifyFactory factory) =>
         {
-            var notifyFactory = app.Services.GetRequiredService<INotifyFactory>();
-            return Results.File(notifyFactory.GetNotify(text), "audio/vnd.wav", "ticket.wav");
+            return Results.File(factory.GetNotify(text), "audio/vnd.wav", "ticket.wav");
         });
 
 

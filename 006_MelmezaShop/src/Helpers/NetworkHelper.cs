@@ -17,7 +17,7 @@ public class NetworkHelper
 
         foreach (var network in networkInterfaces)
         {
-            var vboxAddresses = new[]
+            var virtualMachinePrefixes = new[]
             {
                 "00:05:69", "00:0C:29", "00:50:56", "00:1C:42",
                 "00:03:FF", "00:0F:4B", "00:16:3E", "08:00:27"
@@ -32,12 +32,12 @@ public class NetworkHelper
 
             // The prefixes are compared with the hardware address, written as "00:0C:29:...".
             var hardwareAddress = BitConverter.ToString(network.GetPhysicalAddress().GetAddressBytes()).Replace('-', ':');
-            var isVbox = false;
-            foreach (var addr in vboxAddresses)
-                if (hardwareAddress.StartsWith(addr))
-                    isVbox = true;
+            var isVirtualMachine = false;
+            foreach (var prefix in virtualMachinePrefixes)
+                if (hardwareAddress.StartsWith(prefix))
+                    isVirtualMachine = true;
 
-            if (isVbox)
+            if (isVirtualMachine)
             {
                 continue;
             }

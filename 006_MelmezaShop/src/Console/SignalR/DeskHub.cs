@@ -37,15 +37,15 @@ namespace Melmeza.Shop.Console.SignalR
 
         public override async Task OnDisconnectedAsync(Exception exception)
         {
-            if (_status.Desks.TryGetValue(Context.ConnectionId, out var card) && card != null)
+            if (_status.Desks.TryGetValue(Context.ConnectionId, out var client) && client != null)
             {
-                card.ConnectionId = String.Empty;
-                if (card.Proxy.Proxy != null) card.Proxy.Proxy = null;
+                client.ConnectionId = String.Empty;
+                if (client.Proxy.Proxy != null) client.Proxy.Proxy = null;
             }
-            _status.Desks.TryRemove(Context.ConnectionId, out card);
+            _status.Desks.TryRemove(Context.ConnectionId, out client);
 
-            if (card != null)
-                await _serverHubProxy.Status(_status.GetStatus(card.ShopUniqueId));
+            if (client != null)
+                await _serverHubProxy.Status(_status.GetStatus(client.ShopUniqueId));
 
             await base.OnDisconnectedAsync(exception);
         }
