@@ -451,16 +451,16 @@ namespace Melmeza.Shop.Totem.Win
             {
                 _waitDataTimer.Stop();
 
-                var get = false;
+                var paired = false;
                 try
                 {
                     // Elapsed runs on a thread-pool thread, so blocking on Result does not freeze
                     // the UI. Any exception counts as not yet paired.
-                    get = Task.Run(async () => await _dataSync.SyncTotemData(_params.Code, _cancellationTokenSource.Token)).Result;
+                    paired = Task.Run(async () => await _dataSync.SyncTotemData(_params.Code, _cancellationTokenSource.Token)).Result;
                 }
-                catch { get = false; }
+                catch { paired = false; }
 
-                if (get)
+                if (paired)
                 {
                     // Totem associato dal Cloud => avvio
                     _logger.LogInformation("Totem {Code} associato dal Cloud, avvio", _params.Code);
@@ -543,15 +543,15 @@ namespace Melmeza.Shop.Totem.Win
                 try
                 {
                     var updateChecker = new UpdateChecker(_cloudOptions, null, _logger);
-                    var current = updateChecker.CheckUpdate();
+                    var latest = updateChecker.CheckUpdate();
 
-                    if (current != null)
+                    if (latest != null)
                     {
-                        var version = new Version(FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion ?? "1.0.0.0");
+                        var installed = new Version(FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion ?? "1.0.0.0");
                         // Only a strictly newer, mandatory release is installed. A missing or
                         // malformed version makes Version throw, which the catch turns into a
                         // retry next hour.
-                        if (new Version(current.Version ?? String.Empty) > version && current.Mandatory == true)
+                        if (new Version(latest.Version ?? String.Empty) > installed && latest.Mandatory == true)
                         {
                             var downloadFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "storage", "download");
                             if (!Directory.Exists(downloadFolder))
@@ -700,7 +700,7 @@ namespace Melmeza.Shop.Totem.Win
         }
 
         /// <summary>
-        /// Esegui monitor
+        /// Apre o ricarica la pagina del totem
         /// </summary>
         public void Run()
         {

@@ -32,8 +32,7 @@ namespace Melmeza.Shop.Totem.Win.Config
         /// </summary>
         public void Save()
         {
-            string json = JsonConvert.SerializeObject(this, Formatting.Indented);
-            File.WriteAllText(_jsonPath, json);
+            File.WriteAllText(_jsonPath, JsonConvert.SerializeObject(this, Formatting.Indented));
         }
     }
 }

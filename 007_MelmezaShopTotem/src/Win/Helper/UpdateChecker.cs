@@ -76,27 +76,27 @@ public class UpdateChecker
                 // An error reply is not an update package: it ends in the catch below.
                 httpResponse.EnsureSuccessStatusCode();
 
-                int num = 0;
-                int num2 = 0;
-                IEnumerable<string>? enumerable = httpResponse.Content.Headers.FirstOrDefault((KeyValuePair<string, IEnumerable<string>> h) => h.Key.Equals("Content-Length")).Value;
-                string text = ((enumerable != null) ? enumerable.FirstOrDefault() : null);
+                int totalBytesRead = 0;
+                int contentLength = 0;
+                IEnumerable<string>? contentLengthValues = httpResponse.Content.Headers.FirstOrDefault(h => h.Key.Equals("Content-Length")).Value;
+                string contentLengthText = contentLengthValues?.FirstOrDefault();
 
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(contentLengthText))
                 {
-                    num2 = int.Parse(text);
+                    contentLength = int.Parse(contentLengthText);
                 }
 
                 using (Stream? stream = httpResponse.Content.ReadAsStream())
                 {
-                    byte[] array = new byte[16384];
+                    byte[] buffer = new byte[16384];
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
                         int count;
-                        while ((count = stream.Read(array, 0, array.Length)) > 0)
+                        while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            num += count;
-                            memoryStream.Write(array, 0, count);
-                            _progress?.Report($"Download {num} di {num2}");
+                            totalBytesRead += count;
+                            memoryStream.Write(buffer, 0, count);
+                            _progress?.Report($"Download {totalBytesRead} di {contentLength}");
                         }
 
                         byte[] bytes = memoryStream.ToArray();
@@ -147,8 +147,8 @@ public class UpdateChecker
         if (!File.Exists(zip))
             throw new FileNotFoundException("ZIP aggiornamento non trovato", zip);
 
-        // Process ID currente (Sportello) che deve chiudersi
-        var sportelloPid = Process.GetCurrentProcess().Id;
+        // Process ID corrente dell'app, che deve chiudersi
+        var appPid = Process.GetCurrentProcess().Id;
 
         // Argomenti Updater
         var args = new[]
@@ -157,7 +157,7 @@ public class UpdateChecker
             "--zip",    Q(zip),
             "--target", Q(appBase),
             "--backup", Q(backup),
-            "--pid",    sportelloPid.ToString(),
+            "--pid",    appPid.ToString(),
             "--preserve", "\"*.json;User.config\"",
             "--defer-ms", "1000",
             "--graceful-ms", closeTimeoutMs.ToString(), // opzionale

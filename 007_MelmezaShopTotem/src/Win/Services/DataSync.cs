@@ -241,7 +241,7 @@ namespace Melmeza.Shop.Totem.Win.Services
         {
             var changed = false;
 
-            //Recupero di eventuale RustIt ID
+            //Recupero di eventuale ID RustDesk
             var rustId = string.Empty;
             // rust.info is optional. Its trimmed content must be non-blank for the rust headers to
             // be sent.
@@ -332,16 +332,16 @@ namespace Melmeza.Shop.Totem.Win.Services
                 code, data.ShopId, data.ShopUniqueId, data.Name,
                 isCloud ? "Cloud" : "interno", server.Scheme, server.Host, server.Port, server.AbsolutePath, data.WebAppUrl);
         }
-        public async Task<bool> SyncPlaylists(int shoId, CancellationToken cancellationToken, IProgress<string> progress = null)
+        public async Task<bool> SyncPlaylists(int shopId, CancellationToken cancellationToken, IProgress<string> progress = null)
         {
             var changed = false;
             if (progress != null)
             {
                 progress.Report("Sincronizzazione playlists in corso...");
             }
-            var request = new RestRequest($"api/playlist?shop={shoId}", Method.Get);
+            var request = new RestRequest($"api/playlist?shop={shopId}", Method.Get);
             request.Timeout = new TimeSpan(0, 0, 10);
-            var response = await HttpLog.GetLoggedAsync(_restClient, request, _logger, $"Sincronizzazione playlist negozio {shoId}", cancellationToken);
+            var response = await HttpLog.GetLoggedAsync(_restClient, request, _logger, $"Sincronizzazione playlist negozio {shopId}", cancellationToken);
             if (cancellationToken.IsCancellationRequested)
             {
                 return false;

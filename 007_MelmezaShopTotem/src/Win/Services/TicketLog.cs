@@ -420,7 +420,7 @@ public class TicketLog
     /// Null when the field is absent or not integer text. "1.5" gives null.
     /// </summary>
     private static int? GetInt(JsonElement json, string name)
-        => int.TryParse(GetString(json, name), out var value) ? value : (int?)null;
+        => int.TryParse(GetString(json, name), out var value) ? value : null;
 
     /// <summary>
     /// Richiesta di nuovo ticket (metodo Release) in corso all'interno di una connessione all'hub.
